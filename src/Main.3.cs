@@ -233,48 +233,48 @@ public partial class Main : Node2D
         {
             await Connect("join", _joinRoom, "Rewards verification", "");
             // The self-checks expect exactly three players: this client and two others.
-            await Wait(() => _state.players.Length == 3, "join");
+            await RewardsUntil(() => _state.players.Length == 3, "join");
             foreach (string mode in new[] { "combo", "gem" })
             {
                 await _network.Prepare(true);
-                await Wait(() => _state.phase == "playing", "start");
-                await Wait(() => _state.items.Any(i => i.kind == 9), "fixture");
+                await RewardsUntil(() => _state.phase == "playing", "start");
+                await RewardsUntil(() => _state.items.Any(i => i.kind == 9), "fixture");
                 // The combo fixture grants three reward items and the gem fixture grants one;
                 // pickup waits for that exact count.
                 int count = mode == "combo" ? 3 : 1;
                 // Act's second argument is held at 1 to walk onto the fixture and reset to 0 to
                 // stop.
-                await Act(false, 1f);
-                await Wait(() => Me().inventory.Any(s => s.kind == 9 && s.count == count), "pickup");
-                await Act(false, 0f);
-                int slot = Array.FindIndex(Me().inventory, s => s.kind == 9);
+                await RewardsInput(false, 1f);
+                await RewardsUntil(() => RewardsSelf().inventory.Any(s => s.kind == 9 && s.count == count), "pickup");
+                await RewardsInput(false, 0f);
+                int slot = Array.FindIndex(RewardsSelf().inventory, s => s.kind == 9);
                 for (int i = 0; i < count; i++) await UseInventory(slot);
-                await Wait(() => Me().equipped.count == count, "equip");
+                await RewardsUntil(() => RewardsSelf().equipped.count == count, "equip");
                 for (int i = 0; i < count; i++)
                 {
                     // Each shot waits for an action of 8 or more (firing) and then for it to end
                     // before the equipped count is checked.
-                    await Act(true, 0); await Wait(() => Me().action >= 8, "shoot start"); await Act(false, 0);
-                    await Wait(() => Me().equipped.count == count - i - 1 && Me().action < 8, "shoot done");
+                    await RewardsInput(true, 0); await RewardsUntil(() => RewardsSelf().action >= 8, "shoot start"); await RewardsInput(false, 0);
+                    await RewardsUntil(() => RewardsSelf().equipped.count == count - i - 1 && RewardsSelf().action < 8, "shoot done");
                 }
                 if (mode == "combo")
                 {
-                    await Wait(() => Me().combo == 2, "combo");
+                    await RewardsUntil(() => RewardsSelf().combo == 2, "combo");
                     await Shot("combo");
-                    await Wait(() => Me().combo == 0, "combo expiry");
+                    await RewardsUntil(() => RewardsSelf().combo == 0, "combo expiry");
                 }
                 else
                 {
-                    await Wait(() => _state.items.Any(i => i.kind == 15), "drop");
-                    await Shot("gem-drop"); await Act(false, 1f); await Wait(() => Me().gemMoney == 10, "gem award");
-                    await Act(false, 0f); await Shot("gem-collected");
+                    await RewardsUntil(() => _state.items.Any(i => i.kind == 15), "drop");
+                    await Shot("gem-drop"); await RewardsInput(false, 1f); await RewardsUntil(() => RewardsSelf().gemMoney == 10, "gem award");
+                    await RewardsInput(false, 0f); await Shot("gem-collected");
                 }
-                await Wait(() => _state.phase == "finished", "finish");
+                await RewardsUntil(() => _state.phase == "finished", "finish");
                 await Shot(mode + "-results");
                 await _network.Rematch();
-                await Wait(() => _state.phase == "waiting", "reset");
+                await RewardsUntil(() => _state.phase == "waiting", "reset");
                 // After a rematch, gems and combo must both be back at zero.
-                if (Me().gems != 0 || Me().combo != 0) throw new Exception("Reward reset");
+                if (RewardsSelf().gems != 0 || RewardsSelf().combo != 0) throw new Exception("Reward reset");
                 GD.Print("PASS Godot rewards " + mode + ": pickup, fire, rendering, results, reset");
             }
             await QuitCleanly(false);
@@ -287,52 +287,52 @@ public partial class Main : Node2D
         try
         {
             await Connect("join", _joinRoom, "Special verification", "");
-            await Wait(() => _state.players.Length == 3, "join");
+            await SpecialUntil(() => _state.players.Length == 3, "join");
             // Each kind runs a full round; pickups are expected in pairs so one can be returned
             // with Shift and re-equipped.
             foreach (int kind in new[] { 9, 8, 10, 11 })
             {
                 await _network.Prepare(true);
-                await Wait(() => _state.phase == "playing", "start");
-                await Wait(() => _state.items.Any(i => i.kind == kind), "fixture ready");
-                await Act(false, 1f);
-                await Wait(() => Me().inventory.Any(s => s.kind == kind && s.count == 2), "pickup");
-                await Act(false, 0f); await Delay(.1);
-                int slot = Array.FindIndex(Me().inventory, s => s.kind == kind);
+                await SpecialUntil(() => _state.phase == "playing", "start");
+                await SpecialUntil(() => _state.items.Any(i => i.kind == kind), "fixture ready");
+                await SpecialInput(false, 1f);
+                await SpecialUntil(() => SpecialSelf().inventory.Any(s => s.kind == kind && s.count == 2), "pickup");
+                await SpecialInput(false, 0f); await Wait(.1);
+                int slot = Array.FindIndex(SpecialSelf().inventory, s => s.kind == kind);
                 await UseInventory(slot);
-                await Wait(() => Me().equipped.count == 1, "equip");
+                await SpecialUntil(() => SpecialSelf().equipped.count == 1, "equip");
                 await UseInventory(InventoryControls.Slot(Key.Shift));
-                await Wait(() => Me().equipped.count == 0, "return");
-                await UseInventory(slot); await Wait(() => Me().equipped.count == 1, "reequip");
+                await SpecialUntil(() => SpecialSelf().equipped.count == 0, "return");
+                await UseInventory(slot); await SpecialUntil(() => SpecialSelf().equipped.count == 1, "reequip");
                 // Ammo must be zero so the blast comes from the special item rather than plain
                 // snow.
-                Require(Me().ammo == 0, "no snow");
+                SpecialRequire(SpecialSelf().ammo == 0, "no snow");
                 // Firing waits until no player is safe, otherwise the hit would not land.
-                await Wait(() => _state.players.All(p => !p.safe), "safety");
-                await Act(true, 0);
-                await Wait(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == kind && b.action == 1 && b.frame >= 2), "rendered blast");
-                if (kind == 10) await Wait(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 10 && b.action == 2), "lock loop");
-                if (kind == 11) await Wait(() => _state.players.Any(p => p.frozen && p.iceAction == 1), "ice shell");
+                await SpecialUntil(() => _state.players.All(p => !p.safe), "safety");
+                await SpecialInput(true, 0);
+                await SpecialUntil(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == kind && b.action == 1 && b.frame >= 2), "rendered blast");
+                if (kind == 10) await SpecialUntil(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 10 && b.action == 2), "lock loop");
+                if (kind == 11) await SpecialUntil(() => _state.players.Any(p => p.frozen && p.iceAction == 1), "ice shell");
                 await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
                 using (Image image = GetViewport().GetTexture().GetImage())
                 {
                     string capture = ProjectSettings.GlobalizePath($"res://../artifacts/special/{kind}.png");
-                    Require(image.SavePng(capture) == Error.Ok, "capture");
+                    SpecialRequire(image.SavePng(capture) == Error.Ok, "capture");
                     GD.Print("FIA_SPECIAL_CAPTURE " + capture);
                 }
-                await Act(false, 0);
+                await SpecialInput(false, 0);
                 // Per kind: 9 must leave the others at 4 hp, 10 must slow them, 11 must freeze
                 // them, and the rest must shock them and zero their move level.
-                await Wait(() => _state.players.Where(p => p.id != _playerId).All(p =>
+                await SpecialUntil(() => _state.players.Where(p => p.id != _playerId).All(p =>
                     kind == 9 ? p.hp == 4 : kind == 10 ? p.slowed : kind == 11 ? p.frozen : p.shockTick >= 0 && p.moveLevel == 0), "area effect");
-                Require(Me().ammo == 0 && Me().equipped.count == 0, "consumption");
+                SpecialRequire(SpecialSelf().ammo == 0 && SpecialSelf().equipped.count == 0, "consumption");
                 // This separates damage from side effects: kind 9 must not touch move level, and
                 // the other kinds must not cost hp.
-                Require(_state.players.Where(p => p.id != _playerId).All(p => kind == 9 ? p.moveLevel == 1 : p.hp == 5), "damage/reset distinction");
-                await Wait(() => _state.phase == "finished", "finished");
+                SpecialRequire(_state.players.Where(p => p.id != _playerId).All(p => kind == 9 ? p.moveLevel == 1 : p.hp == 5), "damage/reset distinction");
+                await SpecialUntil(() => _state.phase == "finished", "finished");
                 await _network.Rematch();
-                await Wait(() => _state.phase == "waiting", "waiting");
-                Require(Me().inventory.All(s => s.count == 0) && _state.players.All(p => p.shockTick == -1 && !p.frozen && !p.slowed), "round reset");
+                await SpecialUntil(() => _state.phase == "waiting", "waiting");
+                SpecialRequire(SpecialSelf().inventory.All(s => s.count == 0) && _state.players.All(p => p.shockTick == -1 && !p.frozen && !p.slowed), "round reset");
                 GD.Print($"PASS Godot special kind={kind}: pickup, equip/Shift, independent shot, rendered blast, two targets, reset");
             }
             await QuitCleanly(false);
@@ -345,72 +345,72 @@ public partial class Main : Node2D
         try
         {
             await Connect("join", _joinRoom, "Stealth verification", "");
-            await Wait(() => _state.players.Length == 3, "join");
+            await StealthUntil(() => _state.players.Length == 3, "join");
             foreach (int kind in new[] { 14, 6, 5 })
             {
                 await _network.Prepare(true);
-                await Wait(() => _state.phase == "playing", "start");
-                await Wait(() => _state.items.Any(i => i.kind == kind), "fixture");
-                await Act(false, 1f);
-                await Wait(() => Me().inventory.Any(s => s.kind == kind && s.count == 2), "pickup");
-                await Act(false, 0f); await Delay(.1);
-                int slot = Array.FindIndex(Me().inventory, s => s.kind == kind);
+                await StealthUntil(() => _state.phase == "playing", "start");
+                await StealthUntil(() => _state.items.Any(i => i.kind == kind), "fixture");
+                await StealthInput(false, 1f);
+                await StealthUntil(() => StealthSelf().inventory.Any(s => s.kind == kind && s.count == 2), "pickup");
+                await StealthInput(false, 0f); await Wait(.1);
+                int slot = Array.FindIndex(StealthSelf().inventory, s => s.kind == kind);
                 await UseInventory(slot);
                 // Kind 5 is used at once rather than equipped; using it a second time while active
                 // must not consume another item.
                 if (kind == 5)
                 {
-                    await Wait(() => Me().invisibleTicks > 0, "invisibility active");
+                    await StealthUntil(() => StealthSelf().invisibleTicks > 0, "invisibility active");
                     await Shot("invisible-self");
-                    await UseInventory(slot); await Delay(.2);
-                    if (Me().inventory[slot].count != 1) throw new Exception("Active invisibility consumed twice");
-                    await Wait(() => Me().invisibleTicks == 0, "expiry");
+                    await UseInventory(slot); await Wait(.2);
+                    if (StealthSelf().inventory[slot].count != 1) throw new Exception("Active invisibility consumed twice");
+                    await StealthUntil(() => StealthSelf().invisibleTicks == 0, "expiry");
                     await Shot("invisible-expired");
-                    await Wait(() => _state.phase == "finished", "finish");
+                    await StealthUntil(() => _state.phase == "finished", "finish");
                     await _network.Rematch();
-                    await Wait(() => _state.phase == "waiting", "reset");
+                    await StealthUntil(() => _state.phase == "waiting", "reset");
                     if (_state.players.Any(p => p.invisibleTicks != 0)) throw new Exception("Invisibility reset");
                     GD.Print("PASS Godot stealth kind=5: inventory, duplicate denial, expiry, reset");
                 }
                 else
                 {
-                    await Wait(() => Me().equipped.count == 1, "equip");
+                    await StealthUntil(() => StealthSelf().equipped.count == 1, "equip");
                     await UseInventory(InventoryControls.Slot(Key.Shift));
-                    await Wait(() => Me().equipped.count == 0, "return");
+                    await StealthUntil(() => StealthSelf().equipped.count == 0, "return");
                     await UseInventory(slot);
-                    await Wait(() => Me().equipped.count == 1, "reequip");
+                    await StealthUntil(() => StealthSelf().equipped.count == 1, "reequip");
                     // Kind 6 needs snow first, so the player picks up one snowball before firing.
                     if (kind == 6)
                     {
-                        await Act(true, 0);
-                        await Wait(() => Me().ammo == 1, "snow");
-                        await Act(false, 0);
-                        await Wait(() => Me().action < 8, "pickup complete");
+                        await StealthInput(true, 0);
+                        await StealthUntil(() => StealthSelf().ammo == 1, "snow");
+                        await StealthInput(false, 0);
+                        await StealthUntil(() => StealthSelf().action < 8, "pickup complete");
                     }
-                    await Wait(() => _state.players.All(p => !p.safe), "safety");
-                    await Act(true, 0);
+                    await StealthUntil(() => _state.players.All(p => !p.safe), "safety");
+                    await StealthInput(true, 0);
                     if (kind == 14)
                     {
-                        await Wait(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 14 && b.action == 1), "buried owner view");
+                        await StealthUntil(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 14 && b.action == 1), "buried owner view");
                         await Shot("trap-buried");
                     }
                     else
                     {
-                        await Wait(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 6 && b.action % 2 == 0), "friendly refraction flight");
+                        await StealthUntil(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 6 && b.action % 2 == 0), "friendly refraction flight");
                         await Shot("refraction-friendly");
                     }
-                    await Act(false, 0);
-                    await Wait(() => _state.impacts.Any(e => e.kind == kind), "impact");
+                    await StealthInput(false, 0);
+                    await StealthUntil(() => _state.impacts.Any(e => e.kind == kind), "impact");
                     if (kind == 14)
                     {
-                        await Wait(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 14 && b.action == 3), "trap blast");
+                        await StealthUntil(() => _snow.Samples(_snowSprite, _weapons.Sprite).Any(b => b.kind == 14 && b.action == 3), "trap blast");
                         await Shot("trap-burst");
                     }
-                    await Wait(() => _state.players.Any(p => p.id != _playerId && p.hp == 4), "damage");
-                    if (Me().ammo != 0 || Me().equipped.count != 0) throw new Exception("Stealth consumption");
-                    await Wait(() => _state.phase == "finished", "finish");
+                    await StealthUntil(() => _state.players.Any(p => p.id != _playerId && p.hp == 4), "damage");
+                    if (StealthSelf().ammo != 0 || StealthSelf().equipped.count != 0) throw new Exception("Stealth consumption");
+                    await StealthUntil(() => _state.phase == "finished", "finish");
                     await _network.Rematch();
-                    await Wait(() => _state.phase == "waiting", "reset");
+                    await StealthUntil(() => _state.phase == "waiting", "reset");
                     if (_state.snowballs.Length != 0 || _state.impacts.Length != 0) throw new Exception("Stealth reset");
                     GD.Print($"PASS Godot stealth kind={kind}: inventory, Shift, original animation, damage, reset");
                 }

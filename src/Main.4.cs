@@ -13,22 +13,22 @@ public partial class Main
         {
             _entry.ShowStage("guide");
             await Shot("01-guide");
-            Require(Descendants(_entry).OfType<RichTextLabel>().Single().Size.X <= 400f, "guide text bounds");
+            SelectionRequire(Descendants(_entry).OfType<RichTextLabel>().Single().Size.X <= 400f, "guide text bounds");
             for (var page = 0; page < 6; page++)
             {
-                Click(_entry, "Next ›");
+                PressButton(_entry, "다음");
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                 var label = Descendants(_entry).OfType<RichTextLabel>().Single();
-                Require(label.GetContentHeight() <= label.Size.Y, "guide page clipping");
+                SelectionRequire(label.GetContentHeight() <= label.Size.Y, "guide page clipping");
             }
-            Require(Descendants(_entry).OfType<Label>().Any(l => l.Text.Contains("7/7")), "guide last page");
+            SelectionRequire(Descendants(_entry).OfType<Label>().Any(l => l.Text.Contains("7/7")), "guide last page");
             await Shot("guide-last-page");
-            Click(_entry, "‹ Back");
-            Require(Descendants(_entry).OfType<Label>().Any(l => l.Text.Contains("6/7")), "guide previous page");
-            Click(_entry, "Skip ›");
-            Require(_entry.Stage == "hall", "guide skip to hall");
-            Click(_entry, "Return to guide");
-            Require(_entry.Stage == "training-select", "hall training menu");
+            PressButton(_entry, "이전");
+            SelectionRequire(Descendants(_entry).OfType<Label>().Any(l => l.Text.Contains("6/7")), "guide previous page");
+            PressButton(_entry, "건너뛰기 / 홀로");
+            SelectionRequire(_entry.Stage == "hall", "guide skip to hall");
+            PressButton(_entry, "훈련장");
+            SelectionRequire(_entry.Stage == "training-select", "hall training menu");
             await Shot("02-selection");
             foreach (var course in new[] { "tutorial", "angle", "timing", "dodge" })
             {
@@ -40,54 +40,54 @@ public partial class Main
                     _entry.ShowStage("rooms");
                 }
                 finally { _connecting = false; }
-                await Until(() => _state.training != null);
-                Require(_state.players.Length == 1, "single player");
-                Require(_state.training.status == "briefing", "briefing");
+                await WaitForTraining(() => _state.training != null);
+                SelectionRequire(_state.players.Length == 1, "single player");
+                SelectionRequire(_state.training.status == "briefing", "briefing");
                 await Shot(course + "-briefing");
-                await Proof(course + " briefing");
-                Click(_trainingPanel, "Begin");
-                await Until(() => _state.phase == "playing");
-                await Proof(course + " active");
+                await VerifyStableSoundControls(course + " briefing");
+                PressButton(_trainingPanel, "시작");
+                await WaitForTraining(() => _state.phase == "playing");
+                await VerifyStableSoundControls(course + " active");
                 if (course == "tutorial")
                 {
-                    Require(!_state.training.autoAmmo, "intro supply stays normal");
+                    SelectionRequire(!_state.training.autoAmmo, "intro supply stays normal");
                     await Aim(0);
                     for (var frame = 0; frame < 500 && _state.training.status == "active"; frame++)
                     {
-                        var seq = _sequence++; await _network.Input(seq, 0f, 1f, 0f, 1f);
+                        var seq = _sequence++; await _network.Input(seq, 0f, 1f, 0f, 1f, false);
                         await ToSignal(GetTree().CreateTimer(1.0 / 60.0), SceneTreeTimer.SignalName.Timeout);
                     }
-                    await Until(() => _state.training.status == "passed");
+                    await WaitForTraining(() => _state.training.status == "passed");
                     await Shot("03-movement-passed");
-                    Click(_trainingPanel, "Next");
-                    await Until(() => _state.training.stage == 1);
-                    Click(_trainingPanel, "Begin");
-                    await Until(() => _state.phase == "playing");
+                    PressButton(_trainingPanel, "다음 단계");
+                    await WaitForTraining(() => _state.training.stage == 1);
+                    PressButton(_trainingPanel, "시작");
+                    await WaitForTraining(() => _state.phase == "playing");
                     for (var frame = 0; frame < 500 && _state.training.status == "active"; frame++)
                     {
                         var seq = _sequence++; await _network.Input(seq, 0f, 0f, 0f, 1f, true);
                         await ToSignal(GetTree().CreateTimer(1.0 / 60.0), SceneTreeTimer.SignalName.Timeout);
                     }
-                    await Until(() => _state.training.status == "passed");
+                    await WaitForTraining(() => _state.training.status == "passed");
                     await Aim(1);
                     await Shot("04-pick-passed");
                 }
                 else
                 {
-                    Require(_state.training.autoAmmo, "training automatic supply flag");
+                    SelectionRequire(_state.training.autoAmmo, "training automatic supply flag");
                     await Aim(3);
-                    await Fire(); await Fire();
-                    await Until(() => course == "dodge" ? _state.training.hazards.Length != 0 : _state.training.targets.Length != 0);
+                    await ShootOnce(); await ShootOnce();
+                    await WaitForTraining(() => course == "dodge" ? _state.training.hazards.Length != 0 : _state.training.targets.Length != 0);
                     await Shot(course + "-active");
                     await RenderDrawings(course);
                     GD.Print("PASS training ammunition HUD and two ordinary Space shots without pickup: " + course);
                 }
-                Click(_trainingPanel, "Try again");
-                await Until(() => _state.training.status == "briefing");
-                Require(_state.training.score == 0, "retry score reset");
-                await Proof(course + " retry briefing");
-                Click(_trainingPanel, "Return to guide");
-                await Until(() => !_network.Connected && _entry.Stage == "hall");
+                PressButton(_trainingPanel, "다시 하기");
+                await WaitForTraining(() => _state.training.status == "briefing");
+                SelectionRequire(_state.training.score == 0, "retry score reset");
+                await VerifyStableSoundControls(course + " retry briefing");
+                PressButton(_trainingPanel, "훈련 종료");
+                await WaitForTraining(() => !_network.Connected && _entry.Stage == "hall");
             }
             GD.Print("PASS Godot training: guide pages/skip/reentry, selection, four maps, actual movement/pickup/next, NPC/hazard rendering, retry/exit");
             GetTree().Quit(0);

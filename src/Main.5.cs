@@ -37,7 +37,7 @@ public partial class Main : Node2D
     private readonly AimController _controls = new AimController();
     private readonly HashSet<int> _seenActions = new HashSet<int>();
     private readonly HashSet<int> _seenDestroyedWalls = new HashSet<int>();
-    private readonly Dictionary<string, System.ValueTuple<int, double>> _animations = new Dictionary<string, System.ValueTuple<int, double>>();
+    private readonly Dictionary<string, (int action, double age)> _animations = new Dictionary<string, (int action, double age)>();
     private readonly Dictionary<string, bool> _moving = new Dictionary<string, bool>();
     private Vector2 _aim = Vector2.Right;
     private string _capture = "";
@@ -60,7 +60,7 @@ public partial class Main : Node2D
     /// passed; the check runs before each wait, so an already true condition returns without
     /// yielding.
     /// </summary>
-    private async Task BoundUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 15000.0; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Bound: " + label); await BoundWait(.02); } }
+    private async Task BoundUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 15000.0; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Bound: " + label); await Wait(.02); } }
 
     internal static void BoundRequire(bool ok, string label) { if (!ok) throw new Exception("Bound: " + label); }
 
@@ -82,7 +82,7 @@ public partial class Main : Node2D
     /// Same polling pattern with a 30 second limit and a 5 ms interval; the label ends up in the
     /// exception text so a timeout names the condition that never held.
     /// </summary>
-    private async Task RewardsUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 30000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Rewards: " + label); await RewardsWait(.005); } }
+    private async Task RewardsUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 30000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Rewards: " + label); await Wait(.005); } }
 
     private Task RewardsInput(bool fire = false, float x = 0)
     {
@@ -97,7 +97,7 @@ public partial class Main : Node2D
     /// <summary>
     /// Allows 25 seconds, polling every 20 ms.
     /// </summary>
-    private async Task SpecialUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 25000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Special: " + label); await SpecialWait(.02); } }
+    private async Task SpecialUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 25000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Special: " + label); await Wait(.02); } }
 
     internal static void SpecialRequire(bool ok, string label) { if (!ok) throw new Exception("Special: " + label); }
 
@@ -111,11 +111,51 @@ public partial class Main : Node2D
     /// <summary>
     /// Allows 25 seconds, polling every 10 ms.
     /// </summary>
-    private async Task StealthUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 25000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Stealth: " + label); await StealthWait(.01); } }
+    private async Task StealthUntil(Func<bool> check, string label) { double end = Time.GetTicksMsec() + 25000; while (!check()) { if (Time.GetTicksMsec() > end) throw new Exception("Stealth: " + label); await Wait(.01); } }
 
     private Task StealthInput(bool fire = false, float x = 0) { return _network.Input(_sequence++, x, 0, 1, 0, fire); }
 
     internal static void SelectionRequire(bool value, string what) { if (!value) throw new Exception(what); }
+
+    /// <summary>
+    /// One scene-timer delay, shared by the verification modes.
+    /// </summary>
+    private async Task Wait(double seconds) { await ToSignal(GetTree().CreateTimer(seconds), SceneTreeTimer.SignalName.Timeout); }
+
+    /// <summary>
+    /// Checks the condition once a frame, failing after 15 seconds like the other waits.
+    /// </summary>
+    private async Task Wait(Func<bool> condition) { ulong end = Time.GetTicksMsec() + 15000; while (!condition()) { if (Time.GetTicksMsec() > end) throw new TimeoutException("Wait timeout"); await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); } }
+
+    private async Task WaitFrames(int frames) { for (int i = 0; i < frames; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); }
+
+    /// <summary>
+    /// Saves the next drawn frame as res://../artifacts/NAME.png.
+    /// </summary>
+    private async Task Shot(string name)
+    {
+        await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+        string folder = ProjectSettings.GlobalizePath("res://../artifacts");
+        DirAccess.MakeDirRecursiveAbsolute(folder);
+        using Image image = GetViewport().GetTexture().GetImage();
+        LocalRequire(image.SavePng($"{folder}/{name}.png") == Error.Ok, "screenshot " + name);
+    }
+
+    /// <summary>
+    /// Waits until the gauge drawn under the local player shows this much snow, the ammunition HUD.
+    /// </summary>
+    private Task Aim(int snow) => WaitForTraining(() => _characterGauge.Drawn.TryGetValue(_playerId, out var drawn) && drawn.snow == snow);
+
+    /// <summary>
+    /// Instructor courses render a hit on the instructor; the dodge course renders hazards past
+    /// their first frames.
+    /// </summary>
+    private async Task RenderDrawings(string course)
+    {
+        if (course != "dodge") { await WaitForInstructorHit(course); return; }
+        await WaitForTraining(() => _state.training.hazards.Any(h => h.frame > 1));
+        await Shot(course + "-hazards");
+    }
 
     /// <summary>
     /// Depth first, yielding each node before its children; recursion depth follows the tree depth.

@@ -11,10 +11,10 @@ async Task ShootOnce(){
 long before=_state.sounds.Where(s=>s.playerId==_playerId&&s.kind=="shoot").Select(static s=>s.id).DefaultIfEmpty(-1).Max();
 await _network.Input(_sequence++,0,0,1,0,false);
 // Waits until action drops below 8 before sending fire.
-await mc(()=>_state.players.Single(p=>p.id==_playerId).action<8);
+await Wait(()=>_state.players.Single(p=>p.id==_playerId).action<8);
 await _network.Input(_sequence++,0,0,1,0,true);
-await mc(()=>_state.sounds.Any(s=>s.playerId==_playerId&&s.kind=="shoot"&&s.id>before));
-await mh(3);
+await Wait(()=>_state.sounds.Any(s=>s.playerId==_playerId&&s.kind=="shoot"&&s.id>before));
+await WaitFrames(3);
 await _network.Input(_sequence++,0,0,1,0,false);
 }
 

@@ -11,7 +11,7 @@ public partial class Main : Node2D
 {
     private async Task VerifyStableSoundControls(string phase)
     {
-        mb(!_settingsOpen, "sound settings should begin closed");
+        LocalRequire(!_settingsOpen, "sound settings should begin closed");
         _settings.EmitSignal(BaseButton.SignalName.Pressed);
         string previousHash = null;
         int frames = 0;
@@ -19,23 +19,23 @@ public partial class Main : Node2D
         while (Time.GetTicksMsec() < deadline)
         {
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-            mb(_audioPanel.IsVisibleInTree(), $"sound controls hidden during {phase}");
-            mb(!_lobby.IsVisibleInTree(), $"lobby visible during training {phase}");
+            LocalRequire(_audioPanel.IsVisibleInTree(), $"sound controls hidden during {phase}");
+            LocalRequire(!_lobby.IsVisibleInTree(), $"lobby visible during training {phase}");
             using Image image = GetViewport().GetTexture().GetImage();
             using Image region = image.GetRegion(new Rect2I(16, 462, 142, 108));
             string hash = Convert.ToHexString(SHA256.HashData(region.GetData()));
             // The first frame only sets the baseline; every later frame must hash identically to
             // the one before.
-            mb(previousHash is null || previousHash == hash, $"sound pixels changed during {phase}");
+            LocalRequire(previousHash is null || previousHash == hash, $"sound pixels changed during {phase}");
             previousHash = hash;
             frames += 1;
         }
         _settings.EmitSignal(BaseButton.SignalName.Pressed);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        mb(!_audioPanel.IsVisibleInTree(), "sound settings close");
+        LocalRequire(!_audioPanel.IsVisibleInTree(), "sound settings close");
         // Checked after closing so the panel is closed even when too few frames ran in the
         // one-second window.
-        mb(frames >= 10, $"insufficient rendered frames during {phase}");
+        LocalRequire(frames >= 10, $"insufficient rendered frames during {phase}");
         GD.Print($"PASS stable sound controls: {phase}, {frames} rendered frames");
     }
 
@@ -51,7 +51,7 @@ public partial class Main : Node2D
             if (hit is not null)
             {
                 await _network.Input(_sequence++, 0f, 0f, 1f, 0f, false);
-                await mg($"{course}-hit");
+                await Shot($"{course}-hit");
                 GD.Print($"PASS instructor damage animation: {course}, action={hit.action}, frame={hit.frame}");
                 return;
             }
@@ -111,7 +111,7 @@ public partial class Main : Node2D
         GetTree().ChangeSceneToFile("res://SpriteGallery.tscn");
     }
 
-    private async Task RefreshRooms()
+    private async Task RefreshLobby()
     {
         // When an entry screen exists, refresh only on its rooms stage with a non-empty token.
         if (_entry is not null && (_entry.Stage != "rooms" || _entry.Accounts.Token.Length == 0)) return;

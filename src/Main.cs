@@ -107,9 +107,7 @@ public partial class Main : Node2D
 		GetTree().AutoAcceptQuit = false;
 		try { _sprite = LegacySprite.Load("res://assets/legacy/hani"); }
 		catch (Exception error) { GD.PushWarning("Sprite unavailable: " + error.Message); }
-		_galleryButton = ButtonAt(new Vector2(914, 735), new Vector2(142, 34), "Sprite gallery", () => {
-			GetTree().ChangeSceneToPacked(GD.Load<PackedScene>("res://Scenes/art/creature_sprite_gallery.tscn"));
-			return Task.CompletedTask; });
+		_galleryButton = ButtonAt(new Vector2(914, 735), new Vector2(142, 34), "Sprite gallery", LeaveToGallery);
 		_server = Field(new Vector2(430, 40), new Vector2(250, 36), "wss://game-server.example:2567");
 		_name = Field(new Vector2(692, 40), new Vector2(130, 36), "Player");
 		_connect = ButtonAt(new Vector2(834, 40), new Vector2(110, 36), "Lobby", async () =>

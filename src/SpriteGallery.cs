@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Fia;
 using Godot;
 using GC = Godot.Collections;
@@ -77,8 +79,8 @@ public partial class SpriteGallery : Node2D {
 			Vector2 at = new(25 + (i % 6) * 181, 118 + (i / 6) * 129);
 			DrawRect(new Rect2(at, new Vector2(171, 119)), new Color("cadce7"));
 			Vector2 origin = at + new Vector2(85, 80);
-			DrawLine(origin + new Vector2(-7, 0), origin + new(7, 0), new Color("87a5b8"));
-			DrawLine(origin + new Vector2(0, -7), origin + new(0, 7), new Color("87a5b8"));
+			DrawLine(origin + new Vector2(-7, 0), origin + new Vector2(7, 0), new Color("87a5b8"));
+			DrawLine(origin + new Vector2(0, -7), origin + new Vector2(0, 7), new Color("87a5b8"));
 			_sprite.Draw(this, i, _elapsed, origin);
 			var a = _sprite.Actions[i];
 			Text(at + new Vector2(7, 98), $"{i:00}  {a.Name.Replace('\\', '/')}", 13, new Color("18344b"));

@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using GC = Godot.Collections;
 

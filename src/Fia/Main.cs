@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Colyseus;
 using Godot;
 
-namespace Fia;
+using Fia;
 
 public partial class Main : Node2D
 {
@@ -57,73 +57,73 @@ public partial class Main : Node2D
         try
         {
             await Connect("join", _joinRoom, "Bound verification", "");
-            await Until(() => _state.players.Length == 2, "join");
+            await BoundUntil(() => _state.players.Length == 2, "join");
             await _network.Prepare(true);
-            await Until(() => _state.phase == "playing", "start");
-            await Move(false, 1f);
-            await Until(() => Me().inventory.Sum(s => s.count) == 4, "pickup");
-            await Move(false, 0f);
+            await BoundUntil(() => _state.phase == "playing", "start");
+            await BoundInput(false, 1f);
+            await BoundUntil(() => BoundSelf().inventory.Sum(s => s.count) == 4, "pickup");
+            await BoundInput(false, 0f);
             await Wait(.1);
             // Three Q presses should equip one item each, bringing the equipped count to 3.
             for (var i = 1; i <= 3; ++i)
             {
                 await UseInventory(InventoryControls.Slot(Key.Q));
-                await Until(() => Me().equipped.count == i, "equip");
+                await BoundUntil(() => BoundSelf().equipped.count == i, "equip");
             }
             // A fourth equip attempt should be refused at the cap of 3, leaving one in slot 0.
             await UseInventory(0);
             await Wait(.1);
-            Check(Me().equipped.count == 3 && Me().inventory[0].count == 1, "cap");
+            BoundRequire(BoundSelf().equipped.count == 3 && BoundSelf().inventory[0].count == 1, "cap");
             await UseInventory(InventoryControls.Slot(Key.Shift));
-            await Until(() => Me().equipped.count == 2, "return");
-            Check(Me().inventory[0].count == 2, "returned one");
+            await BoundUntil(() => BoundSelf().equipped.count == 2, "return");
+            BoundRequire(BoundSelf().inventory[0].count == 2, "returned one");
             await UseInventory(0);      // re-equip before capturing visible tray
-            await Until(() => Me().equipped.count == 3, "reequip");
+            await BoundUntil(() => BoundSelf().equipped.count == 3, "reequip");
             // Wait for a drawn frame so the layout and world transform checked below match what is
             // on screen.
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
             // Verify the actual window-to-world transform used by lead and aim.
-            var lead = _worldLayers.ToGlobal(new Vector2(Me().x, Me().y - 28) + Vector2.Right * 80);
+            var lead = _worldLayers.ToGlobal(new Vector2(BoundSelf().x, BoundSelf().y - 28) + Vector2.Right * 80);
             // Round trip: a point 80 px right of the player's aim origin in world space, sent to
             // window space and back, must land at the same offset.
-            var aim = ScreenToWorld(lead) - new Vector2(Me().x, Me().y - 28);
-            Check(aim.DistanceTo(Vector2.Right * 80) < .01f, "scaled world and mouse aiming coordinates agree");
+            var aim = ScreenToWorld(lead) - new Vector2(BoundSelf().x, BoundSelf().y - 28);
+            BoundRequire(aim.DistanceTo(Vector2.Right * 80) < .01f, "scaled world and mouse aiming coordinates agree");
             // Embedded play area and visible audio button.
-            Check(WorldScale > 1 && WorldOffset.X >= 176 && WorldOffset.Y >= 0,
+            BoundRequire(WorldScale > 1 && WorldOffset.X >= 176 && WorldOffset.Y >= 0,
                 "map enlarged and fully inside play area");
-            Check(_settings.IsVisibleInTree() &&
+            BoundRequire(_settings.IsVisibleInTree() &&
                 _settings.GetGlobalRect().Position.DistanceTo(new Vector2(16, 698)) < 1,
                 "sound settings button visible in sidebar");
             using (Image image = GetViewport().GetTexture().GetImage())
             {
                 var capture = ProjectSettings.GlobalizePath("res://../artifacts/bound/equipped.png");
-                Check(image.SavePng(capture) == Error.Ok, "capture");
+                BoundRequire(image.SavePng(capture) == Error.Ok, "capture");
                 GD.Print("FIA_BOUND_CAPTURE " + capture);
             }
-            await Move(true, 0f);
-            await Until(() => Me().ammo > 0 && Me().action < 8, "gather");
-            await Move(false, 0f); await Wait(.1);
+            await BoundInput(true, 0f);
+            await BoundUntil(() => BoundSelf().ammo > 0 && BoundSelf().action < 8, "gather");
+            await BoundInput(false, 0f); await Wait(.1);
             // Throwing is only tried once the spawn safety period has ended.
-            await Until(() => !Me().safe, "safe expiry");
-            await Move(true, 0f);
-            await Until(() => Me().action >= 8, "throw");
+            await BoundUntil(() => !BoundSelf().safe, "safe expiry");
+            await BoundInput(true, 0f);
+            await BoundUntil(() => BoundSelf().action >= 8, "throw");
             await UseInventory(4);  // deliberately attempt the post-throw lock
             await Wait(.07);
-            Check(Me().equipped.count == 3,
+            BoundRequire(BoundSelf().equipped.count == 3,
                 "windup lock");
             // Kind 7 with negative vx is a snowball sent back toward the thrower's side after the
             // equipped item was used.
-            await Until(() => _state.snowballs.Any(b => b.kind == 7 && b.vx < 0),
+            await BoundUntil(() => _state.snowballs.Any(b => b.kind == 7 && b.vx < 0),
                 "reflected flight");
-            Check(Me().equipped.count == 2, "one consumed");
-            await Move(false, 0f);
-            await Until(() => _state.players.Any(p => p.id != _playerId && p.hp == 4),
+            BoundRequire(BoundSelf().equipped.count == 2, "one consumed");
+            await BoundInput(false, 0f);
+            await BoundUntil(() => _state.players.Any(p => p.id != _playerId && p.hp == 4),
                 "reflected damage");
-            await Until(() => _state.phase == "finished", "finish");
+            await BoundUntil(() => _state.phase == "finished", "finish");
             await _network.Rematch();
-            await Until(() => _state.phase == "waiting", "waiting");
-            Check(Me().equipped.count == 0 &&
-                Me().inventory.All(s => s.count == 0), "reset");
+            await BoundUntil(() => _state.phase == "waiting", "waiting");
+            BoundRequire(BoundSelf().equipped.count == 0 &&
+                BoundSelf().inventory.All(s => s.count == 0), "reset");
             GD.Print("PASS Godot Bound: Main inventory handler, Q/Shift mapping, cap/return, windup, flight, damage, reset, rendered equipment");
             await QuitCleanly(false);
         }
@@ -138,37 +138,37 @@ public partial class Main : Node2D
     {
         try
         {
-            Expect(_entry.Stage == "login", "Login immediately on startup");
-            await Capture("02-login");
+            LocalRequire(_entry.Stage == "login", "Login immediately on startup");
+            await Shot("02-login");
             // A fresh random account each run, so registration never collides with an earlier run.
             var name = "ui_" + Guid.NewGuid().ToString("N").Substring(0, 10);
             var password = Guid.NewGuid().ToString("N");
             _entry.ShowStage("register", "");
-            await Capture("03-register");
+            await Shot("03-register");
             await _entry.VerifySubmit(name, password, true);
-            Expect(_entry.Stage == "login", "Registration returns to login");
+            LocalRequire(_entry.Stage == "login", "Registration returns to login");
             await _entry.VerifySubmit(name, password + "wrong", false);
-            Expect(_entry.Stage == "login", "Wrong password stays at login");
+            LocalRequire(_entry.Stage == "login", "Wrong password stays at login");
             await _entry.VerifySubmit(name, password, false);
-            Expect(_entry.Stage == "hall", "Authenticated hall");
-            await Capture("04-hall");
+            LocalRequire(_entry.Stage == "hall", "Authenticated hall");
+            await Shot("04-hall");
             await _entry.VerifyOpenRooms();
-            Expect(_entry.Stage == "rooms", "Hall to list");
-            await Capture("05-rooms");
+            LocalRequire(_entry.Stage == "rooms", "Hall to list");
+            await Shot("05-rooms");
             await Connect("create", "", "Entry verification", "");
             await Wait(() => _state.room != null);
-            await Capture("06-waiting");
+            await Shot("06-waiting");
             await _network.ConfigureAi("add", "", 0, 1, "easy");
             await Wait(() => _state.players.Length == 2);
             await _network.Prepare(true);
             await Wait(() => _state.room.ready.Length == 2);
             await _network.Start();
             await Wait(() => _state.phase == "playing");
-            await Capture("07-playing");
+            await Shot("07-playing");
             await _network.Disconnect();
             await _entry.Logout();
             // Logout must both return to login and clear the stored token.
-            Expect(_entry.Stage == "login" && _network.Token.Length == 0,
+            LocalRequire(_entry.Stage == "login" && _network.Token.Length == 0,
                 "Logout clears client session");
             GD.Print("PASS Entry UI: direct-login/register/login/hall/rooms/waiting/AI/playing/logout");
             GetTree().Quit(0);

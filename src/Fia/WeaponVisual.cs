@@ -44,3 +44,6 @@ public sealed class WeaponVisual:IDisposable
 
 	public void Dispose(){_ice?.Dispose();_ice=null;foreach(var s in _sprites.Values)s.Dispose();_sprites.Clear();}
 }
+
+/// <summary>Item kinds of the special weapons, as ItemVisual.Name names them.</summary>
+public enum WeaponKind { Bound = 7, EMP = 8, SnowBomb = 9, Lockdown = 10, Trap = 14 }
