@@ -13,7 +13,7 @@ public partial class RewardsRenderingVerification : Node2D
 
 	public override void _Ready()
 	{
-		using JsonDocument document = JsonDocument.Parse(FileAccess.GetFileAsString("res://../assets/legacy/forest.json"));
+		using JsonDocument document = JsonDocument.Parse(FileAccess.GetFileAsString("res://assets/legacy/forest/map.json"));
 		_items.Load(JsonSerializer.Deserialize<ArenaMap>(document.RootElement.GetProperty("map")));
 		_ = Verify();
 	}

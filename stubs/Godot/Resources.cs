@@ -60,9 +60,8 @@ public class Image : GodotObject
 
     public Error SavePng(string path)
     {
-        var bgra = new byte[_data.Length];
-        for (int i = 0; i < _data.Length; i += 4) (bgra[i], bgra[i + 1], bgra[i + 2], bgra[i + 3]) = (_data[i + 2], _data[i + 1], _data[i], _data[i + 3]);
-        try { File.WriteAllBytes(ProjectSettings.GlobalizePath(path), PngBuilder.FromBgra32Pixels(bgra, _width, _height, true).Save()); return Error.Ok; }
+        // BigGustave 1.0.6 reads these "BGRA" bytes in RGBA order.
+        try { File.WriteAllBytes(ProjectSettings.GlobalizePath(path), PngBuilder.FromBgra32Pixels(_data, _width, _height, true).Save()); return Error.Ok; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { GD.PushError($"Can't save PNG at path: '{path}'."); return Error.CantCreate; }
     }
 }
@@ -206,7 +205,7 @@ public class ConfigFile : GodotObject
             if (eq < 0) return Error.FileCorrupt;
             string text = line[(eq + 1)..];
             Variant value = text is "true" or "false" ? text == "true" : text.StartsWith('"') ? JsonSerializer.Deserialize<string>(text)!
-                : long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l) ? l : double.Parse(text, CultureInfo.InvariantCulture);
+                : long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l) ? (Variant)l : double.Parse(text, CultureInfo.InvariantCulture);
             SetValue(section, line[..eq], value);
         }
         return Error.Ok;

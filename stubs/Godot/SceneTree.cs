@@ -1,7 +1,6 @@
 // Engine stand-in (not Godot): nodes, the scene tree, viewports and the main loop that runs them.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -177,7 +176,7 @@ public class Window : Viewport
 
 public class SceneTreeTimer : GodotObject
 {
-    internal double TimeLeft;
+    internal double Due;
     public static class SignalName { public static readonly StringName Timeout = "timeout"; }
 }
 
@@ -198,7 +197,7 @@ public partial class SceneTree : GodotObject
 
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
-        var timer = new SceneTreeTimer { TimeLeft = timeSec };
+        var timer = new SceneTreeTimer { Due = Time.Clock.Elapsed.TotalSeconds + timeSec };
         _timers.Add(timer);
         return timer;
     }
@@ -232,8 +231,8 @@ public partial class SceneTree : GodotObject
         tree.Root.EnterAsRoot();
         if (tree.ChangeSceneToFile(scenePath) != Error.Ok) return 1;
         tree.SwapScene();
-        var clock = Stopwatch.StartNew();
-        double last = 0, next = 0;
+        var clock = Time.Clock;
+        double last = clock.Elapsed.TotalSeconds, next = last;
         for (int frame = 1; ; frame++)
         {
             double now = clock.Elapsed.TotalSeconds, delta = now - last;
@@ -245,7 +244,7 @@ public partial class SceneTree : GodotObject
                 if (tree.AutoAcceptQuit) tree.Quit(0);
             }
             foreach (var timer in tree._timers.ToArray())
-                if ((timer.TimeLeft -= delta) <= 0) { tree._timers.Remove(timer); timer.EmitSignal(SceneTreeTimer.SignalName.Timeout); }
+                if (timer.Due <= now) { tree._timers.Remove(timer); timer.EmitSignal(SceneTreeTimer.SignalName.Timeout); }
             foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.Processing) Safe(() => node._Process(delta));
             foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.PhysicsProcessing) Safe(() => node._PhysicsProcess(1 / 60.0));
             tree.EmitSignal(SignalName.ProcessFrame);

@@ -37,11 +37,13 @@ static class Run
     }
 
     /// <summary>Runs the client with engine options and user args; returns exit code and all output.</summary>
-    public static (int Code, string Output) Client(string engine, string user = "", int seconds = 120)
+    /// <summary>With closeAfter, the window's close (SIGTERM) is sent after that many seconds.</summary>
+    public static (int Code, string Output) Client(string engine, string user = "", int seconds = 120, int closeAfter = 0)
     {
         using var process = Start("Host", $"--headless --path \"{Root}\" {engine} -- {user}");
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
+        if (closeAfter > 0 && !process.WaitForExit(closeAfter * 1000)) Process.Start("kill", $"-TERM {process.Id}").WaitForExit();
         if (!process.WaitForExit(seconds * 1000)) { process.Kill(true); process.WaitForExit(); }
         return (process.HasExited ? process.ExitCode : -1, stdout.Result + stderr.Result);
     }

@@ -9,10 +9,34 @@ public class SelfChecks
     [InlineData("--verify-inventory", "PASS keys: ")]
     [InlineData("--verify-movement", "PASS: prediction ")]
     [InlineData("--verify-controls", "PASS: normal Z/X ")]
+    [InlineData("--verify-snow", "PASS snow presentation")]
+    [InlineData("--verify-teams", "PASS all 65536 RGB565 values")]
+    [InlineData("--verify-export", "PASS FIA_EXPORT_ASSETS")]
+    [InlineData("--verify-ai-ui", "PASS AI and map lobby controls")]
     public void PassesAndExitsZero(string mode, string pass)
     {
         var (code, output) = Run.Client("", mode);
         Assert.Contains(pass, output);
+        Assert.Equal(0, code);
+    }
+
+    [Fact]
+    public void ClientStartsCleanAndClosesOnWindowClose()
+    {
+        var (code, output) = Run.Client("--quit-after 120");
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("WARNING", output);
+        (code, output) = Run.Client("", "", closeAfter: 3);
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("ERROR", output);
+    }
+
+    [Fact]
+    public void SpriteGalleryPlaysEveryFrame()
+    {
+        var (code, output) = Run.Client("--scene res://SpriteGallery.tscn", "--sprite-smoke");
+        Assert.Matches(@"FIA_SPRITE_PLAYBACK actions=29 visited=(\d+) total=\1", output);
         Assert.Equal(0, code);
     }
 }
