@@ -208,7 +208,7 @@ public class OptionButton : Button
         if (none) Selected = _items.Count - 1;
     }
     public void Clear() { _items.Clear(); Selected = -1; }
-    public void Select(int idx) => Selected = idx >= 0 && idx < _items.Count ? idx : -1;
+    public void Select(int idx) { if (idx < _items.Count) Selected = Math.Max(idx, -1); }
     public string GetItemText(int idx) => _items[idx].Text;
     public int GetItemId(int idx) => _items[idx].Id;
     public int GetSelectedId() => Selected < 0 ? -1 : _items[Selected].Id;

@@ -54,19 +54,13 @@ namespace Godot
         readonly object? _v;
         public Type VariantType { get; }
         Variant(Type t, object? v) { VariantType = t; _v = v; }
-        public static Variant From<T>(T v) => v switch
-        {
-            null => default, Variant x => x, bool b => b, int i => i, long l => l, float f => f, double d => d, string s => s,
-            GodotObject o => o, _ => throw new ArgumentException("Unsupported variant type: " + typeof(T))
-        };
         public bool AsBool() => _v switch { bool b => b, long l => l != 0, double d => d != 0, string s => s.Length > 0, null => false, _ => true };
         public long AsInt64() => _v switch { bool b => b ? 1 : 0, long l => l, double d => (long)d, string s => long.TryParse(s, out var l) ? l : 0, _ => 0 };
         public int AsInt32() => (int)AsInt64();
         public double AsDouble() => _v switch { bool b => b ? 1 : 0, long l => l, double d => d, string s => double.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0, _ => 0 };
         public float AsSingle() => (float)AsDouble();
         public string AsString() => _v switch { null => "<null>", bool b => b ? "true" : "false", double d => d.ToString(System.Globalization.CultureInfo.InvariantCulture), _ => _v.ToString()! };
-        public T As<T>() => typeof(T) == typeof(bool) ? (T)(object)AsBool() : typeof(T) == typeof(int) ? (T)(object)AsInt32() : typeof(T) == typeof(long) ? (T)(object)AsInt64()
-            : typeof(T) == typeof(float) ? (T)(object)AsSingle() : typeof(T) == typeof(double) ? (T)(object)AsDouble() : typeof(T) == typeof(string) ? (T)(object)AsString() : (T)_v!;
+        public T As<T>() => _v is T t ? t : (T)Convert.ChangeType(_v, typeof(T), System.Globalization.CultureInfo.InvariantCulture)!;
         public static implicit operator Variant(bool v) => new(Type.Bool, v);
         public static implicit operator Variant(int v) => new(Type.Int, (long)v);
         public static implicit operator Variant(long v) => new(Type.Int, v);
@@ -76,10 +70,6 @@ namespace Godot
         public static implicit operator Variant(GodotObject? v) => v == null ? default : new(Type.Object, v);
         public static explicit operator bool(Variant v) => v.AsBool();
         public static explicit operator int(Variant v) => v.AsInt32();
-        public static explicit operator long(Variant v) => v.AsInt64();
-        public static explicit operator float(Variant v) => v.AsSingle();
-        public static explicit operator double(Variant v) => v.AsDouble();
-        public static explicit operator string(Variant v) => v.AsString();
         public override string ToString() => AsString();
     }
 
@@ -189,9 +179,8 @@ namespace Godot.Collections
     public sealed class Array : IEnumerable<Variant>
     {
         readonly List<Variant> _items;
-        public Array(IEnumerable<Variant>? items = null) => _items = items?.ToList() ?? [];
-        public Variant this[int index] { get => _items[index]; set => _items[index] = value; }
-        public int Count => _items.Count;
+        public Array(IEnumerable<Variant> items) => _items = items.ToList();
+        public Variant this[int index] => _items[index];
         public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -201,7 +190,6 @@ namespace Godot.Collections
         readonly List<T> _items;
         public Array(IEnumerable<T> items) => _items = items.ToList();
         public T this[int index] => _items[index];
-        public int Count => _items.Count;
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -25,12 +25,9 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2 LimitLength(float length = 1) { float l = Length(); return l > 0 && l > length ? this / l * length : this; }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2 operator -(Vector2 v) => new(-v.X, -v.Y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator *(Vector2 v, float s) => new(v.X * s, v.Y * s);
-    public static Vector2 operator *(float s, Vector2 v) => new(v.X * s, v.Y * s);
     public static Vector2 operator /(Vector2 v, float s) => new(v.X / s, v.Y / s);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
     public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
     public bool Equals(Vector2 o) => X == o.X && Y == o.Y;
@@ -43,9 +40,6 @@ public struct Vector2I : IEquatable<Vector2I>
 {
     public int X, Y;
     public Vector2I(int x, int y) { X = x; Y = y; }
-    public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
-    public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
-    public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
     public bool Equals(Vector2I o) => X == o.X && Y == o.Y;
     public override bool Equals(object? o) => o is Vector2I v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -83,10 +77,6 @@ public struct Color : IEquatable<Color>
     }
     public Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
     public Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
-    public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
-    public static Color operator *(Color c, float s) => new(c.R * s, c.G * s, c.B * s, c.A * s);
-    public static Color operator +(Color a, Color b) => new(a.R + b.R, a.G + b.G, a.B + b.B, a.A + b.A);
-    public static Color operator -(Color a, Color b) => new(a.R - b.R, a.G - b.G, a.B - b.B, a.A - b.A);
     public static bool operator ==(Color a, Color b) => a.Equals(b);
     public static bool operator !=(Color a, Color b) => !a.Equals(b);
     public bool Equals(Color o) => R == o.R && G == o.G && B == o.B && A == o.A;
@@ -109,7 +99,5 @@ public static class Mathf
     public static float RadToDeg(float rad) => rad * 180 / Pi;
     public static float Exp(float s) => MathF.Exp(s);
     public static int Max(int a, int b) => Math.Max(a, b);
-    public static float Max(float a, float b) => MathF.Max(a, b);
-    public static float Min(float a, float b) => MathF.Min(a, b);
     public static int Sign(float s) => Math.Sign(s);
 }

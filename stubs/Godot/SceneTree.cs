@@ -219,8 +219,9 @@ public partial class SceneTree : GodotObject
     /// until Quit, the frame limit (quitAfter, if not negative) or, with AutoAcceptQuit, a close request
     /// (SIGINT/SIGTERM). Returns the exit code.
     /// </summary>
-    public static int Run(string scenePath, Func<string, Node?> load, int quitAfter = -1)
+    internal static int Run(string scenePath, Func<string, Node?> load, int quitAfter = -1)
     {
+        var clock = Time.Clock;
         var context = new MainLoopContext();
         SynchronizationContext.SetSynchronizationContext(context);
         var tree = Instance = new SceneTree(load);
@@ -231,7 +232,6 @@ public partial class SceneTree : GodotObject
         tree.Root.EnterAsRoot();
         if (tree.ChangeSceneToFile(scenePath) != Error.Ok) return 1;
         tree.SwapScene();
-        var clock = Time.Clock;
         double last = clock.Elapsed.TotalSeconds, next = last;
         for (int frame = 1; ; frame++)
         {
@@ -248,8 +248,9 @@ public partial class SceneTree : GodotObject
             foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.Processing) Safe(() => node._Process(delta));
             foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.PhysicsProcessing) Safe(() => node._PhysicsProcess(1 / 60.0));
             tree.EmitSignal(SignalName.ProcessFrame);
-            foreach (var node in FreeQueue.ToArray()) node.Free();
+            var freed = FreeQueue.ToArray();
             FreeQueue.Clear();
+            foreach (var node in freed) node.Free();
             if (tree._nextScene != null) tree.SwapScene();
             foreach (var item in tree.Root.Subtree().OfType<CanvasItem>())
                 if (item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; Safe(item._Draw); }

@@ -7,11 +7,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 
-var builder = WebApplication.CreateBuilder(args);
-builder.Logging.SetMinimumLevel(LogLevel.Warning);
-var port = builder.Configuration.GetValue("port", 2567);
-var udp = builder.Configuration["udp"];
-var legacy = Path.Combine(builder.Configuration["assets"] ?? "assets", "legacy");
+string? Option(string name) => args.LastOrDefault(a => a.StartsWith($"--{name}="))?[(name.Length + 3)..];
+var port = int.Parse(Option("port") ?? "2567");
+var udp = Option("udp");
+var legacy = Path.Combine(Option("assets") ?? "assets", "legacy");
 var maps = (Directory.Exists(legacy) ? Directory.GetDirectories(legacy) : []).Order()
     .Select(folder => Path.Combine(folder, "map.json")).Where(File.Exists).Select(GameMap.Load).ToList();
 if (maps.Count == 0)
@@ -20,8 +19,10 @@ if (maps.Count == 0)
     return 1;
 }
 var accounts = new Accounts();
-var lobby = new Lobby(maps, builder.Configuration.GetValue("round-seconds", 30), accounts);
+var lobby = new Lobby(maps, int.Parse(Option("round-seconds") ?? "30"), accounts);
 
+var builder = WebApplication.CreateBuilder();
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.Urls.Add($"http://127.0.0.1:{port}");
 app.UseWebSockets();

@@ -94,7 +94,7 @@ sealed class Player
     public Link? Link;   // null for an AI seat
     public bool Ai, Ready, Welcomed;
     public string Difficulty = "normal";
-    public int CharacterId, Slot, Team, MoveLevel, Hp;
+    public int CharacterId, Slot, Team, MoveLevel, Hp, Action = 1;   // actions 0-3 stand, 4-7 walk, facing up/down/left/right
     public float X, Y, AimX, AimY = 1;
     public long Ack;
 }
@@ -114,7 +114,7 @@ sealed class Lobby(List<GameMap> maps, int roundSeconds, Accounts accounts)
         maps = Maps.Select(m => m.Summary).ToArray()
     };
 
-    /// <summary>Finds or makes the room and reserves a seat in it; throws Refused with the reason otherwise.</summary>
+    /// <summary>Finds or makes the room and reserves a seat in it for the WebSocket; throws Refused with the reason otherwise.</summary>
     public (string RoomId, string SessionId) Matchmake(string method, string target, JsonObject options)
     {
         if (Read.Int(options["version"]) != 21) throw new Refused(400, "Server version is 21. Restart server and client.");
@@ -130,7 +130,9 @@ sealed class Lobby(List<GameMap> maps, int roundSeconds, Accounts accounts)
             ("joinById", _) => Rooms.TryGetValue(target, out var found) ? found : throw new Refused(404, "That room no longer exists."),
             _ => throw new Refused(404, $"No room type {target} for {method}.")
         };
-        return (room.Id, room.Reserve(name));
+        var session = room.Reserve(name);
+        Rooms.TryAdd(room.Id, room);   // a new room is listed once it holds a seat, so the clock cannot drop it first
+        return (room.Id, session);
     }
 
     Room Arena(JsonObject options)
@@ -138,7 +140,7 @@ sealed class Lobby(List<GameMap> maps, int roundSeconds, Accounts accounts)
         var key = Read.Str(options["mapKey"]) ?? "";
         var map = key.Length == 0 ? Maps.FirstOrDefault(m => m.Theme != "Training") ?? Maps[0]
             : Maps.FirstOrDefault(m => m.Key == key) ?? throw new Refused(400, $"Unknown map {key}.");
-        return Add(new Room(this, Read.Str(options["title"])?.Trim() is { Length: > 0 } t ? t[..Math.Min(40, t.Length)] : "Snow room", map));
+        return new Room(this, Read.Str(options["title"])?.Trim() is { Length: > 0 } t ? t[..Math.Min(40, t.Length)] : "Snow room", map);
     }
 
     Room Training(JsonObject options)
@@ -147,10 +149,8 @@ sealed class Lobby(List<GameMap> maps, int roundSeconds, Accounts accounts)
         if (!Courses.Contains(course)) throw new Refused(400, $"Unknown training course {course}.");
         var room = new Room(this, course, Maps.FirstOrDefault(m => m.Theme == "Training") ?? Maps[0]) { Course = course };
         room.Stage = Math.Clamp(Read.Int(options["stage"]) ?? 0, 0, room.LastStage);
-        return Add(room);
+        return room;
     }
-
-    Room Add(Room room) { Rooms[room.Id] = room; return room; }
 
     /// <summary>Advances every room by one tick and drops the rooms nobody is in any more.</summary>
     public void Tick()
@@ -278,7 +278,7 @@ sealed class Room(Lobby lobby, string title, GameMap map)
         players = _players.Select(p => new
         {
             id = p.Id, name = p.Name, ai = p.Ai, aiDifficulty = p.Difficulty, characterId = p.CharacterId, slot = p.Slot,
-            team = p.Team, moveLevel = p.MoveLevel, x = p.X, y = p.Y, hp = p.Hp, maxHp = MaxHp, aimX = p.AimX, aimY = p.AimY, ack = p.Ack
+            team = p.Team, moveLevel = p.MoveLevel, x = p.X, y = p.Y, hp = p.Hp, maxHp = MaxHp, aimX = p.AimX, aimY = p.AimY, ack = p.Ack, action = p.Action
         }).ToArray(),
         buildings = _map.Buildings, tickRate = TickRate, maxHp = MaxHp, result = _result, resultRemainingTicks = _resultTicks,
         training = Training ? new
@@ -322,7 +322,7 @@ sealed class Room(Lobby lobby, string title, GameMap map)
     void Spawn(Player p)
     {
         (p.X, p.Y) = _map.Spawns[p.Slot];
-        p.Hp = MaxHp;
+        (p.Hp, p.Action) = (MaxHp, 1);
         (p.AimX, p.AimY) = (0, 1);
     }
 
@@ -333,9 +333,11 @@ sealed class Room(Lobby lobby, string title, GameMap map)
         (p.AimX, p.AimY) = (Read.Float(data!["aimX"]), Read.Float(data["aimY"]));
         float x = Read.Float(data["x"]), y = Read.Float(data["y"]);
         var timing = _map.TimingFor(p.CharacterId);
+        if (_phase == "playing" && x == 0 && y == 0) p.Action %= 4;
         if (_phase != "playing" || p.Hp <= 0 || timing == null || (x == 0 && y == 0)) return null;
         // Four directions: the dominant axis wins and an exact diagonal goes to Y; the whole step is refused when blocked.
         (float dx, float dy) = Math.Abs(x) > Math.Abs(y) ? (Math.Sign(x), 0) : (0, Math.Sign(y));
+        p.Action = 4 + (dx < 0 ? 2 : dx > 0 ? 3 : dy < 0 ? 0 : 1);
         var speed = timing.MovePerTick + 0.3f * (p.MoveLevel == 5 ? 6 : p.MoveLevel);
         float nx = p.X + dx * speed * 60 * Seconds, ny = p.Y + dy * speed * 60 * Seconds;
         if (!_map.Blocked(nx, ny, timing.Box)) (p.X, p.Y) = (nx, ny);

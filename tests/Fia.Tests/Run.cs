@@ -38,9 +38,11 @@ static class Run
 
     /// <summary>Runs the client with engine options and user args; returns exit code and all output.</summary>
     /// <summary>With closeAfter, the window's close (SIGTERM) is sent after that many seconds.</summary>
+    public static Process StartClient(string engine, string user) => Start("Host", $"--headless --path \"{Root}\" {engine} -- {user}");
+
     public static (int Code, string Output) Client(string engine, string user = "", int seconds = 120, int closeAfter = 0)
     {
-        using var process = Start("Host", $"--headless --path \"{Root}\" {engine} -- {user}");
+        using var process = StartClient(engine, user);
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         if (closeAfter > 0 && !process.WaitForExit(closeAfter * 1000)) Process.Start("kill", $"-TERM {process.Id}").WaitForExit();

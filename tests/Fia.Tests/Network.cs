@@ -1,0 +1,80 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Fia.Tests;
+
+/// <summary>Accounts, lobby and matches against the server stand-in, and the client rules they rest on.</summary>
+public class Network
+{
+    [Fact]
+    public void EntryFlowFromLoginToPlaying()
+    {
+        using var server = new Run.Server();
+        var (code, output) = Run.Client("", "--verify-entry --server=" + server.Url);
+        Assert.Contains("PASS Entry UI: ", output);
+        Assert.Equal(0, code);
+    }
+
+    [Fact]
+    public void BotsCreateJoinPlayAndFinish()
+    {
+        using var server = new Run.Server("--round-seconds=3");
+        using var host = Run.StartClient("", $"--bot=attack --create --ai-count=1 --expected=3 --server={server.Url}");
+        string room = null, line;
+        while (room == null && (line = host.StandardOutput.ReadLine()) != null)
+            room = Regex.Match(line, @"^FIA_WELCOME .*room=(\w+)").Groups[1].Value is { Length: > 0 } id ? id : null;
+        Assert.NotNull(room);
+        var listing = GameConnection.List(server.Url).Result;
+        Assert.Contains(listing.rooms, r => r.id == room && r.phase == "waiting");
+        var (code, output) = Run.Client("", $"--bot=attack --room={room} --server={server.Url}");
+        Assert.Contains($"FIA_ROSTER count=3 room={room}", output);
+        Assert.Contains("FIA_FINISHED winner= team=-1 players=3 reason=time", output);
+        Assert.Equal(0, code);
+        Assert.Contains("FIA_FINISHED", host.StandardOutput.ReadToEnd());
+        host.WaitForExit();
+        Assert.Equal(0, host.ExitCode);
+    }
+
+    [Fact]
+    public async Task RefusedJoinAndExpiredLoginReachTheCaller()
+    {
+        using var server = new Run.Server();
+        await Assert.ThrowsAnyAsync<Exception>(() => new GameConnection().Connect(server.Url, "guest", "join", "no-such-room"));
+        var expired = await Assert.ThrowsAsync<HttpRequestException>(() => GameConnection.List(server.Url, "not-a-token"));
+        Assert.Equal(HttpStatusCode.Unauthorized, expired.StatusCode);
+    }
+
+    [Fact]
+    public async Task LobbyListingOfAnotherVersionIsRefused()
+    {
+        int port = Run.FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var reply = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var body = Encoding.UTF8.GetBytes("{\"version\":20,\"rooms\":[],\"maps\":[]}");
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+        });
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => GameConnection.List($"ws://127.0.0.1:{port}"));
+        Assert.Contains("version", refused.Message);
+        await reply;
+    }
+
+    [Fact]
+    public void AccountAddressesMustBeSecureUnlessLocal()
+    {
+        Assert.Equal("https://example.org:2567/auth/login", AccountConnection.Url("wss://example.org:2567/room?x=1", "/auth/login").ToString());
+        Assert.Equal("http://127.0.0.1:2567/auth/me", AccountConnection.Url("ws://127.0.0.1:2567", "/auth/me").ToString());
+        Assert.Throws<InvalidOperationException>(() => AccountConnection.Url("ws://example.org:2567", "/auth/login"));
+        Assert.Throws<InvalidOperationException>(() => AccountConnection.Url("https://example.org", "/auth/login"));
+        Assert.Throws<InvalidOperationException>(() => AccountConnection.Url("wss://user:pw@example.org", "/auth/login"));
+    }
+}
