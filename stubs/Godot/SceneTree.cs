@@ -237,17 +237,18 @@ public partial class SceneTree : GodotObject
         {
             double now = clock.Elapsed.TotalSeconds, delta = now - last;
             last = now;
-            context.Drain();
             if (Interlocked.Exchange(ref closeRequests, 0) > 0)
             {
                 foreach (var node in tree.Root.Subtree()) Safe(() => node._Notification(Node.NotificationWMCloseRequest));
                 if (tree.AutoAcceptQuit) tree.Quit(0);
             }
-            foreach (var timer in tree._timers.ToArray())
-                if (timer.Due <= now) { tree._timers.Remove(timer); timer.EmitSignal(SceneTreeTimer.SignalName.Timeout); }
-            foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.Processing) Safe(() => node._Process(delta));
+            // Godot's order: physics, then process_frame just before _Process, then timers, draw,
+            // and the queued async continuations last.
             foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.PhysicsProcessing) Safe(() => node._PhysicsProcess(1 / 60.0));
             tree.EmitSignal(SignalName.ProcessFrame);
+            foreach (var node in tree.Root.Subtree()) if (node.IsInsideTree() && node.Processing) Safe(() => node._Process(delta));
+            foreach (var timer in tree._timers.ToArray())
+                if (timer.Due <= now) { tree._timers.Remove(timer); timer.EmitSignal(SceneTreeTimer.SignalName.Timeout); }
             var freed = FreeQueue.ToArray();
             FreeQueue.Clear();
             foreach (var node in freed) node.Free();
@@ -255,6 +256,7 @@ public partial class SceneTree : GodotObject
             foreach (var item in tree.Root.Subtree().OfType<CanvasItem>())
                 if (item.RedrawQueued && item.IsVisibleInTree()) { item.RedrawQueued = false; Safe(item._Draw); }
             RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);
+            context.Drain();
             if (tree._exitCode != null || (quitAfter >= 0 && frame >= quitAfter))
             {
                 foreach (var node in Enumerable.Reverse(tree.Root.GetChildren().ToArray())) node.Free();
@@ -274,7 +276,7 @@ public partial class SceneTree : GodotObject
         Root.AddChild(_scene!);
     }
 
-    /// <summary>Async continuations come back to the main loop, which runs them at the start of the next frame.</summary>
+    /// <summary>Async continuations come back to the main loop, which runs them at the end of each frame.</summary>
     sealed class MainLoopContext : SynchronizationContext
     {
         readonly List<(SendOrPostCallback Callback, object? State)> _queue = [];
