@@ -78,3 +78,33 @@ public class Network
         Assert.Throws<InvalidOperationException>(() => AccountConnection.Url("wss://user:pw@example.org", "/auth/login"));
     }
 }
+
+/// <summary>Checks that run on the server stand-in up to the game rules it does not have.</summary>
+public class UpToTheServerRules
+{
+    [Fact]
+    public void TrainingGuideSelectionBriefingAndStart()
+    {
+        using var server = new Run.Server();
+        var (code, output) = Run.Client("", "--verify-training-network --server=" + server.Url);
+        Assert.Contains("PASS stable sound controls: tutorial briefing", output);
+        Assert.Contains("PASS stable sound controls: tutorial active", output);
+        Assert.Contains("Training timeout: tutorial · stage 1 active", output);
+        Assert.Equal(3, code);
+    }
+
+    [Fact]
+    public void ItemCheckJoinsPreparesAndStarts()
+    {
+        using var server = new Run.Server();
+        using var host = Run.StartClient("", $"--bot=attack --create --server={server.Url}");
+        string room = null, line;
+        while (room == null && (line = host.StandardOutput.ReadLine()) != null)
+            room = Regex.Match(line, @"^FIA_WELCOME .*room=(\w+)").Groups[1].Value is { Length: > 0 } id ? id : null;
+        var (code, output) = Run.Client("", $"--verify-bound-network --room={room} --server={server.Url}");
+        Assert.Contains($"FIA_ROSTER count=2 room={room}", output);
+        Assert.Contains("Bound: pickup", output);
+        Assert.Equal(1, code);
+        host.Kill(true);
+    }
+}

@@ -8,7 +8,7 @@ using System.Threading;
 namespace Fia.Tests;
 
 /// <summary>Starts the client through the engine host, or the server stand-in, as a user would.</summary>
-static class Run
+public static class Run
 {
     public static readonly string Root = FindRoot();
 

@@ -20,6 +20,21 @@ public class SelfChecks
         Assert.Equal(0, code);
     }
 
+    /// <summary>These run every check up to the first one that needs a real mixer or renderer.</summary>
+    [Theory]
+    [InlineData("--verify-audio", "nonzero mixer: 0")]
+    [InlineData("--verify-music", "music mixer is silent: 0")]
+    [InlineData("--verify-results-rendering", "victory sprites must be visible and animate")]
+    [InlineData("--verify-rewards-rendering", "Gem variants are identical")]
+    [InlineData("--verify-invisibility", "Refraction pixels normal=0 alpha=0 refracted=0")]
+    [InlineData("--verify-refraction", "Refraction pixels normal=0 alpha=0 refracted=0")]
+    public void RunsUpToTheEngine(string mode, string engineCheck)
+    {
+        var (code, output) = Run.Client("", mode);
+        Assert.Contains("ERROR: System.Exception: " + engineCheck, output);
+        Assert.Equal(1, code);
+    }
+
     [Fact]
     public void ClientStartsCleanAndClosesOnWindowClose()
     {
