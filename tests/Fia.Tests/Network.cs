@@ -1,8 +1,8 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -25,19 +25,19 @@ public class Network
     {
         using var server = new Run.Server("--round-seconds=3");
         using var host = Run.StartClient("", $"--bot=attack --create --ai-count=1 --expected=3 --server={server.Url}");
-        string room = null, line;
-        while (room == null && (line = host.StandardOutput.ReadLine()) != null)
-            room = Regex.Match(line, @"^FIA_WELCOME .*room=(\w+)").Groups[1].Value is { Length: > 0 } id ? id : null;
-        Assert.NotNull(room);
+        string room = Run.WelcomedRoom(host);
         var listing = GameConnection.List(server.Url).Result;
         Assert.Contains(listing.rooms, r => r.id == room && r.phase == "waiting");
-        var (code, output) = Run.Client("", $"--bot=attack --room={room} --server={server.Url}");
+        string capture = Path.Combine(Path.GetTempPath(), $"fia-capture-{room}.png");
+        var (code, output) = Run.Client("", $"--bot=attack --room={room} --capture={capture} --capture-playing --server={server.Url}");
         Assert.Contains($"FIA_ROSTER count=3 room={room}", output);
-        Assert.Contains("FIA_FINISHED winner= team=-1 players=3 reason=time", output);
+        Assert.Contains("FIA_CAPTURE " + capture, output);
+        Assert.True(File.Exists(capture));
         Assert.Equal(0, code);
-        Assert.Contains("FIA_FINISHED", host.StandardOutput.ReadToEnd());
+        Assert.Contains("FIA_FINISHED winner= team=-1 players=", host.StandardOutput.ReadToEnd());
         host.WaitForExit();
         Assert.Equal(0, host.ExitCode);
+        File.Delete(capture);
     }
 
     [Fact]
@@ -98,9 +98,7 @@ public class UpToTheServerRules
     {
         using var server = new Run.Server();
         using var host = Run.StartClient("", $"--bot=attack --create --server={server.Url}");
-        string room = null, line;
-        while (room == null && (line = host.StandardOutput.ReadLine()) != null)
-            room = Regex.Match(line, @"^FIA_WELCOME .*room=(\w+)").Groups[1].Value is { Length: > 0 } id ? id : null;
+        string room = Run.WelcomedRoom(host);
         var (code, output) = Run.Client("", $"--verify-bound-network --room={room} --server={server.Url}");
         Assert.Contains($"FIA_ROSTER count=2 room={room}", output);
         Assert.Contains("Bound: pickup", output);

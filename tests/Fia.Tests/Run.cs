@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Fia.Tests;
@@ -39,6 +40,14 @@ public static class Run
     /// <summary>Runs the client with engine options and user args; returns exit code and all output.</summary>
     /// <summary>With closeAfter, the window's close (SIGTERM) is sent after that many seconds.</summary>
     public static Process StartClient(string engine, string user) => Start("Host", $"--headless --path \"{Root}\" {engine} -- {user}");
+
+    /// <summary>Reads a client's output up to its welcome and returns the room id it names.</summary>
+    public static string WelcomedRoom(Process client)
+    {
+        for (string line; (line = client.StandardOutput.ReadLine()) != null;)
+            if (Regex.Match(line, @"^FIA_WELCOME .*room=(\w+)") is { Success: true } welcome) return welcome.Groups[1].Value;
+        return null;
+    }
 
     public static (int Code, string Output) Client(string engine, string user = "", int seconds = 120, int closeAfter = 0)
     {
