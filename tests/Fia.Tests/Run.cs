@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+// The jobs run in real time; one at a time keeps their frame and tick counts steady on a small machine.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Fia.Tests;
 
 /// <summary>Starts the client through the engine host, or the server stand-in, as a user would.</summary>
