@@ -21,12 +21,12 @@ public class Network
     }
 
     [Fact]
-    public void BotsCreateJoinPlayAndFinish()
+    public async Task BotsCreateJoinPlayAndFinish()
     {
         using var server = new Run.Server("--round-seconds=3");
         using var host = Run.StartClient("", $"--bot=attack --create --ai-count=1 --expected=3 --server={server.Url}");
         string room = Run.WelcomedRoom(host);
-        var listing = GameConnection.List(server.Url).Result;
+        var listing = await GameConnection.List(server.Url);
         Assert.Contains(listing.rooms, r => r.id == room && r.phase == "waiting");
         string capture = Path.Combine(Path.GetTempPath(), $"fia-capture-{room}.png");
         var (code, output) = Run.Client("", $"--bot=attack --room={room} --capture={capture} --capture-playing --server={server.Url}");
