@@ -72,13 +72,11 @@ namespace Colyseus
             _ = Task.Run(Receive);
         }
 
-        // A JSON string reaches a string handler as its plain text; anything else as its raw JSON text.
+        // A JSON string reaches the handler as its plain text; anything else as its raw JSON text.
         public void OnMessage<TMessage>(string type, Action<TMessage> handler)
         {
             lock (_handlers)
-                _handlers[type] = data => handler(typeof(TMessage) == typeof(string)
-                    ? (TMessage)(object)(data.ValueKind == JsonValueKind.String ? data.GetString()! : data.GetRawText())
-                    : data.Deserialize<TMessage>()!);
+                _handlers[type] = data => handler((TMessage)(object)(data.ValueKind == JsonValueKind.String ? data.GetString()! : data.GetRawText()));
         }
 
         public async Task Send(string type, object? message = null)

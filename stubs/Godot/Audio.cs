@@ -66,7 +66,6 @@ public class AudioStreamWav : AudioStream
     public LoopModeEnum LoopMode { get; set; }
     /// <summary>Seconds of 8- or 16-bit PCM in Data.</summary>
     public override double GetLength() => Data.Length / (double)((Format == FormatEnum.Format8Bits ? 1 : 2) * (Stereo ? 2 : 1)) / MixRate;
-    internal override bool Loops => LoopMode != LoopModeEnum.Disabled;
 }
 
 public class AudioStreamOggVorbis : AudioStream

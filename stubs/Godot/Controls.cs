@@ -146,7 +146,6 @@ public class LineEdit : Control
 {
     public delegate void TextSubmittedEventHandler(string newText);
     public event TextSubmittedEventHandler? TextSubmitted;
-    public static class SignalName { public static readonly StringName TextSubmitted = "text_submitted"; }
     string _text = "";
     int _maxLength;
 
@@ -156,7 +155,6 @@ public class LineEdit : Control
     public int MaxLength { get => _maxLength; set { _maxLength = value; Text = _text; } }
     public bool Editable { get; set; } = true;
     public bool Secret { get; set; }
-    internal override void Raise(StringName signal, Variant[] args) { if (signal == SignalName.TextSubmitted) TextSubmitted?.Invoke(args[0].AsString()); }
 }
 
 public class BaseButton : Control
@@ -229,7 +227,6 @@ public class ItemList : Control
     public delegate void ItemActivatedEventHandler(long index);
     public event ItemSelectedEventHandler? ItemSelected;
     public event ItemActivatedEventHandler? ItemActivated;
-    public static class SignalName { public static readonly StringName ItemSelected = "item_selected", ItemActivated = "item_activated"; }
     readonly List<string> _items = [];
     readonly SortedSet<int> _selected = [];
 
@@ -240,11 +237,6 @@ public class ItemList : Control
     public void Clear() { _items.Clear(); _selected.Clear(); }
     public void Select(int idx, bool single = true) { if (single) _selected.Clear(); _selected.Add(idx); }
     public int[] GetSelectedItems() => _selected.ToArray();
-    internal override void Raise(StringName signal, Variant[] args)
-    {
-        if (signal == SignalName.ItemSelected) ItemSelected?.Invoke(args[0].AsInt64());
-        else if (signal == SignalName.ItemActivated) ItemActivated?.Invoke(args[0].AsInt64());
-    }
 }
 
 public class Range : Control

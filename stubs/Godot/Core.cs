@@ -176,20 +176,17 @@ namespace Godot
 
 namespace Godot.Collections
 {
-    public sealed class Array : IEnumerable<Variant>
+    public sealed class Array
     {
         readonly List<Variant> _items;
         public Array(IEnumerable<Variant> items) => _items = items.ToList();
         public Variant this[int index] => _items[index];
-        public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class Array<T> : IEnumerable<T>
     {
         readonly List<T> _items;
         public Array(IEnumerable<T> items) => _items = items.ToList();
-        public T this[int index] => _items[index];
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

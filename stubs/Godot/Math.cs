@@ -36,14 +36,10 @@ public struct Vector2 : IEquatable<Vector2>
     public override string ToString() => $"({X}, {Y})";
 }
 
-public struct Vector2I : IEquatable<Vector2I>
+public struct Vector2I
 {
     public int X, Y;
     public Vector2I(int x, int y) { X = x; Y = y; }
-    public bool Equals(Vector2I o) => X == o.X && Y == o.Y;
-    public override bool Equals(object? o) => o is Vector2I v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(X, Y);
-    public override string ToString() => $"({X}, {Y})";
 }
 
 public struct Rect2
@@ -62,7 +58,7 @@ public struct Rect2I
     public Rect2I(int x, int y, int width, int height) { Position = new(x, y); Size = new(width, height); }
 }
 
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float R, G, B, A;
     public Color(float r, float g, float b, float a = 1) { R = r; G = g; B = b; A = a; }
@@ -77,11 +73,8 @@ public struct Color : IEquatable<Color>
     }
     public Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
     public Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
-    public bool Equals(Color o) => R == o.R && G == o.G && B == o.B && A == o.A;
-    public override bool Equals(object? o) => o is Color c && Equals(c);
-    public override int GetHashCode() => HashCode.Combine(R, G, B, A);
+    public static bool operator ==(Color a, Color b) => a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;
+    public static bool operator !=(Color a, Color b) => !(a == b);
     public override string ToString() => $"({R}, {G}, {B}, {A})";
 }
 

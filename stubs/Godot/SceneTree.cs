@@ -20,13 +20,11 @@ public partial class Node : GodotObject
     internal bool Processing = true, PhysicsProcessing = true;
 
     public StringName Name { get => _name; set { _name = value; _parent?.MakeNameUnique(this); } }
-    public virtual void _EnterTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
     public virtual void _PhysicsProcess(double delta) { }
     public virtual void _ExitTree() { }
     public virtual void _Input(InputEvent @event) { }
-    public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
 
     public bool IsInsideTree() => _inside;
@@ -84,7 +82,6 @@ public partial class Node : GodotObject
     internal void Enter()
     {
         _inside = true;
-        Safe(_EnterTree);
         foreach (var child in _children.ToArray()) if (!child._inside && child._parent == this) child.Enter();
     }
 
@@ -152,7 +149,6 @@ public class Viewport : Node
         void Pass(Action<Node> call) { foreach (var node in nodes) if (!_handled && node.IsInsideTree()) Safe(() => call(node)); }
         Pass(n => n._Input(@event));
         if (@event is InputEventKey) Pass(n => n._UnhandledKeyInput(@event));
-        Pass(n => n._UnhandledInput(@event));
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's server and account service (not the real ones): accounts, the room list and rooms
-// over HTTP and WebSockets on 127.0.0.1. Options: --port=2567 --round-seconds=30 --assets=assets --udp=URI (announced on /transport).
+// over HTTP and WebSockets on 127.0.0.1. Options: --port=2567 --round-seconds=30 --udp=URI (announced on /transport);
+// the maps come from assets/legacy under the working folder.
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
@@ -10,7 +11,7 @@ using System.Threading.Channels;
 string? Option(string name) => args.LastOrDefault(a => a.StartsWith($"--{name}="))?[(name.Length + 3)..];
 var port = int.Parse(Option("port") ?? "2567");
 var udp = Option("udp");
-var legacy = Path.Combine(Option("assets") ?? "assets", "legacy");
+var legacy = Path.Combine("assets", "legacy");
 var maps = (Directory.Exists(legacy) ? Directory.GetDirectories(legacy) : []).Order()
     .Select(folder => Path.Combine(folder, "map.json")).Where(File.Exists).Select(GameMap.Load).ToList();
 if (maps.Count == 0)

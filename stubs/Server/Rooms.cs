@@ -274,7 +274,7 @@ sealed class Room(Lobby lobby, string title, GameMap map)
     object Snapshot() => new
     {
         phase = _phase, version = 21, tick = _tick, round = _round, remainingTicks = _remaining,
-        winnerTeam = -1, winner = "", reason = _phase == "finished" ? "time" : "",
+        winnerTeam = -1, winner = "", reason = _phase == "finished" ? "time-limit" : "",
         players = _players.Select(p => new
         {
             id = p.Id, name = p.Name, ai = p.Ai, aiDifficulty = p.Difficulty, characterId = p.CharacterId, slot = p.Slot,
@@ -451,7 +451,7 @@ sealed class Room(Lobby lobby, string title, GameMap map)
         _resultTicks = ResultSeconds * TickRate;
         _result = new
         {
-            round = _round, winnerTeam = -1, reason = "time", finishedTick = _tick,
+            round = _round, winnerTeam = -1, reason = "time-limit", finishedTick = _tick,
             rows = _players.OrderBy(p => p.Slot).Select(p => new
                 { id = p.Id, name = p.Name, slot = p.Slot, team = p.Team, characterId = p.CharacterId, ai = p.Ai, rank = 1, outcome = "draw" }).ToArray()
         };

@@ -34,7 +34,7 @@ public class Network
         Assert.Contains("FIA_CAPTURE " + capture, output);
         Assert.True(File.Exists(capture));
         Assert.Equal(0, code);
-        Assert.Contains("FIA_FINISHED winner= team=-1 players=", host.StandardOutput.ReadToEnd());
+        Assert.Matches("FIA_FINISHED winner= team=-1 players=\\d+ reason=time-limit", host.StandardOutput.ReadToEnd());
         host.WaitForExit();
         Assert.Equal(0, host.ExitCode);
         File.Delete(capture);
