@@ -214,9 +214,8 @@ public partial class Main : Node2D
 		};
 			_network.Updated += s =>
 		{
-			// The tick check rejects only strictly older snapshots. An equal tick passes and is
-			// processed again.
-			if (_shuttingDown || s.tick < _state.tick) return;  // Ignore stale/duplicate UDP.
+			// The tick check rejects older snapshots and repeats of the current tick.
+			if (_shuttingDown || s.tick <= _state.tick) return;  // Ignore stale/duplicate UDP.
 				// A round counts as started on entry into "playing" or on a round change while
 				// already playing. Either one resets training controls, input focus and aim time
 				// below.

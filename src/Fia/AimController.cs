@@ -29,8 +29,8 @@ public sealed class AimController {
 	private void Center() => Index = CenterIndex;
 
 	public void Key(Key key) {
-		// Leaving pin snaps aim back to the facing centre.
-		if (key == Godot.Key.Alt) { Pin = !Pin; if (!Pin) Center(); }
+		// Leaving pin also leaves auto and snaps aim back to the facing centre.
+		if (key == Godot.Key.Alt) { Pin = !Pin; if (!Pin) { Auto = false; Center(); } }
 		else if (key == Godot.Key.Ctrl) {
 			// Ctrl cycles normal to pin to auto, then back to normal.
 			if (Auto) { Auto = false; Pin = false; Center(); }

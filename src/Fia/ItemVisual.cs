@@ -103,7 +103,7 @@ public sealed class ItemVisual : IDisposable
 		{
 			var heal=heart.Actions[0];int period=Math.Max(1,(int)Math.Ceiling(heal.DurationMs*state.tickRate/1000.0));int frame=(state.tick-player.healTick)/period;
 			// Plays once; nothing is drawn before healTick or after the last frame.
-			if(frame>=0&&frame<heal.Frames.Length)heart.DrawFrame(canvas,0,frame,pos);
+			if(state.tick>=player.healTick&&frame<heal.Frames.Length)heart.DrawFrame(canvas,0,frame,pos);
 		}
 	}
 	public void DrawRewards(Node2D canvas,Vector2 pos,PlayerView p,Snapshot state,bool hidden)

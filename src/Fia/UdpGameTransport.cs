@@ -110,7 +110,7 @@ public sealed class UdpGameTransport : IDisposable
             // the gateway checks.
             _outgoing.Enqueue(("inputs",_recentInputs.ToArray(),1,0));
         }
-        else _outgoing.Enqueue((type,value!,0,ENetPacketPeer.FlagReliable));
+        else _outgoing.Enqueue((type,value!,0,(int)ENetPacketPeer.FlagReliable));
         if(_outgoing.Count>128)throw new InvalidOperationException("UDP outgoing queue exceeded");return Task.CompletedTask;
     }
     void SendPacket(string type,object value,int channel,int flags){if(_peer!=null)Check(_peer.Send(channel,UdpWire.Encode(type,value,0,0),flags));}

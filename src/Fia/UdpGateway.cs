@@ -91,11 +91,11 @@ public partial class UdpGateway : Node
                     // Notices arrive as plain strings and are wrapped as JSON strings; other
                     // reliable payloads are raw JSON text.
                     var data=item.Type=="notice"?JsonSerializer.SerializeToElement(item.Data):JsonSerializer.Deserialize<JsonElement>(item.Data);
-                    Send(s,item.Type,data,0,ENetPacketPeer.FlagReliable,item.Epoch,0);
+                    Send(s,item.Type,data,0,(int)ENetPacketPeer.FlagReliable,item.Epoch,0);
                 }
                 // Snapshots use channel 2 with a gateway-assigned rising sequence, which the
                 // client uses to discard stale ones.
-                if(s.Snapshot!=null){Send(s,"snapshot",JsonSerializer.Deserialize<JsonElement>(s.Snapshot),2,ENetPacketPeer.FlagUnreliableFragment,s.Epoch,++s.Sequence);s.Snapshot=null;}
+                if(s.Snapshot!=null){Send(s,"snapshot",JsonSerializer.Deserialize<JsonElement>(s.Snapshot),2,(int)ENetPacketPeer.FlagUnreliableFragment,s.Epoch,++s.Sequence);s.Snapshot=null;}
             }
         }
         _host.Flush();

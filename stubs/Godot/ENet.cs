@@ -18,7 +18,7 @@ public class PacketPeer : GodotObject
 
 public class ENetPacketPeer : PacketPeer
 {
-    public const int FlagReliable = 1, FlagUnreliableFragment = 8;
+    public const long FlagReliable = 1, FlagUnreliableFragment = 8;
     internal ENetConnection? Host;
     internal IPEndPoint Remote = null!;
     internal bool Accepted;
