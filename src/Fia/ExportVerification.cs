@@ -27,6 +27,6 @@ public static class ExportVerification
         // Checked after the loop, so an empty "files" object fails rather than passing with zero
         // counts.
         if (checkedFiles == 0) throw new InvalidOperationException("Empty export manifest");
-        GD.Print($"PASS FIA_EXPORT_ASSETS files={checkedFiles} pngDecoded={decoded} protocol={21}");
+        GD.Print($"PASS FIA_EXPORT_ASSETS files={checkedFiles} pngDecoded={decoded} protocol={Protocol.Version}");
     }
 }

@@ -28,12 +28,12 @@ namespace Fia
         public static async Task<LobbyListing> List(string endpoint, string token = "")
         {
             var source = new Uri(endpoint);
-            var http = new UriBuilder(source)
+            var url = new UriBuilder(source)
             {
                 Scheme = source.Scheme == "wss" ? "https" : source.Scheme == "ws" ? "http" : source.Scheme,
                 Path = "/rooms", Query = ""
             };
-            using var request = new HttpRequestMessage(HttpMethod.Get, http.Uri);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url.Uri);
             // With an empty token, the request is sent with no Authorization header.
             if (token.Length > 0) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var response = await Http.SendAsync(request);
@@ -42,7 +42,7 @@ namespace Fia
             if (listing == null) throw new InvalidOperationException("Empty lobby response");
             // Only protocol version 21 is accepted; any other version throws, so a mismatched
             // server shows no lobbies.
-            if (listing.version != 21)
+            if (listing.version != Protocol.Version)
                 throw new InvalidOperationException("Server version differs. Restart server and client.");
             return listing;
         }
@@ -60,12 +60,12 @@ namespace Fia
                 var welcome = JsonSerializer.Deserialize<Welcome>(data);
                 // Welcomes and snapshots with any version other than 21 are dropped without an
                 // error.
-                if (welcome?.version == 21) Welcomed?.Invoke(welcome);
+                if (welcome?.version == Protocol.Version) Welcomed?.Invoke(welcome);
             }
             else if (type == "snapshot")
             {
                 var snapshot = JsonSerializer.Deserialize<Snapshot>(data);
-                if (snapshot?.version == 21) Updated?.Invoke(snapshot);
+                if (snapshot?.version == Protocol.Version) Updated?.Invoke(snapshot);
             }
             else if (type == "notice") Notice?.Invoke(data);
         }
@@ -88,17 +88,17 @@ namespace Fia
             if (!source.IsLoopback && source.Scheme != "wss" && source.Scheme != "https") return;
             try
             {
-                var http = new UriBuilder(source)
+                var url = new UriBuilder(source)
                 {
                     Scheme = source.Scheme == "wss" || source.Scheme == "https" ? "https" : "http",
                     Path = "/transport", Query = ""
                 };
-                using var response = await Http.GetAsync(http.Uri);
+                using var response = await Http.GetAsync(url.Uri);
                 if (!response.IsSuccessStatusCode) return;
                 using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
                 // The reply is ignored unless it has version 21 and a string "udp" field.
                 if (!doc.RootElement.TryGetProperty("version", out var version) ||
-                    !version.TryGetInt32(out var server) || server != 21 ||
+                    !version.TryGetInt32(out var serverVersion) || serverVersion != Protocol.Version ||
                     !doc.RootElement.TryGetProperty("udp", out var udp) ||
                     udp.ValueKind != JsonValueKind.String) return;
                 var value = udp.GetString();
@@ -146,13 +146,13 @@ namespace Fia
         {
             await DiscoverUdp(endpoint);
             // When UDP connects, the WebSocket path is skipped entirely.
-            if (await TryUdp(new { mode, name, roomId, title, mapKey, token = Token, version = 21 }))
+            if (await TryUdp(new { mode, name, roomId, title, mapKey, token = Token, version = Protocol.Version }))
                 return;
             var client = new Client(endpoint);
             var options = new Dictionary<string, object>
             {
                 ["name"] = name,
-                ["version"] = 21,
+                ["version"] = Protocol.Version,
                 ["title"] = title
             };
             if (Token.Length > 0) options["token"] = Token;
@@ -167,12 +167,12 @@ namespace Fia
         public async Task ConnectTraining(string endpoint, string course, int stage = 0)
         {
             await DiscoverUdp(endpoint);
-            if (await TryUdp(new { mode = "training", course, stage, token = Token, version = 21 }))
+            if (await TryUdp(new { mode = "training", course, stage, token = Token, version = Protocol.Version }))
                 return;
             var client = new Client(endpoint);
             var options = new Dictionary<string, object>
             {
-                ["version"] = 21,
+                ["version"] = Protocol.Version,
                 ["token"] = Token,
                 ["course"] = course,
                 ["stage"] = stage
@@ -238,10 +238,10 @@ namespace Fia
             // Cleared before Dispose, so any Closed raised by the transport on disposal sees no
             // active UDP link.
             _udp = null;
-            bool cancelUdp = udp?.Connected == true;
+            bool wasConnected = udp?.Connected == true;
             udp?.Dispose();
             // Closed fires once per active link; a UDP link that never connected raises nothing.
-            if (cancelUdp) Closed?.Invoke("Returned to lobby.");
+            if (wasConnected) Closed?.Invoke("Returned to lobby.");
             // Cleared before Leave so the OnLeave handler does not report a second Closed.
             var room = _room; _room = null;
             if (room != null)

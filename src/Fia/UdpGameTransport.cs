@@ -25,7 +25,7 @@ public sealed class UdpGameTransport : IDisposable
     /// </summary>
     readonly System.Collections.Generic.Queue<System.Text.Json.JsonElement> _recentInputs = new();
     ENetConnection? _host; ENetPacketPeer? _peer; UdpMessage? _latest; Thread? _worker; volatile bool _stop;
-    string? _failure; long _deliveredEpoch; object? _join;
+    string? _failure; long _deliveredEpoch; object? _joinRequest;
     long _epoch; long _sequence;
     public bool Connected{get;private set;}
     public event Action<string,string>? Received;
@@ -39,7 +39,7 @@ public sealed class UdpGameTransport : IDisposable
         _host=new ENetConnection(); Check(_host.CreateHost(1,3));
         // An empty caFile leaves the CA null and uses the platform's default trust.
         if(uri.Scheme=="enets") {X509Certificate? ca=null; if(caFile.Length>0){ca=new X509Certificate();Check(ca.Load(caFile));} Check(_host.DtlsClientSetup(uri.Host,TlsOptions.Client(ca)));}
-        _join=join; _peer=_host.ConnectToHost(uri.Host,uri.Port,3); if(_peer==null) throw new InvalidOperationException("UDP connect failed");
+        _joinRequest=join; _peer=_host.ConnectToHost(uri.Host,uri.Port,3); if(_peer==null) throw new InvalidOperationException("UDP connect failed");
         // Long timeouts cover the handshake; they are tightened once the welcome arrives.
         _peer.PingInterval(1000); _peer.SetTimeout(32,15000,30000);
         _worker=new Thread(Run){IsBackground=true,Name="FIA ENet"}; _worker.Start();
@@ -57,14 +57,14 @@ public sealed class UdpGameTransport : IDisposable
                     // under heavy inbound traffic.
                     var evt=_host!.Service();var type=(ENetConnection.EventType)(int)evt[0];if(type==ENetConnection.EventType.None)break;
                     if(type==(ENetConnection.EventType)(-1) || type==ENetConnection.EventType.Disconnect)throw new InvalidOperationException("UDP disconnected");
-                    if(type==ENetConnection.EventType.Connect){SendPacket("connect",_join!,0,(int)ENetPacketPeer.FlagReliable);continue;}
-                    var packet=evt[1].As<ENetPacketPeer>().GetPacket();var message=UdpWire.Decode(packet,4194304);
+                    if(type==ENetConnection.EventType.Connect){SendPacket("connect",_joinRequest!,0,(int)ENetPacketPeer.FlagReliable);continue;}
+                    var packet=evt[1].As<ENetPacketPeer>().GetPacket();var message=UdpWire.Decode(packet,UdpWire.MaxBytes);
                     if(message.type=="welcome")
                     {
                         // Welcomes from an old or repeated epoch are ignored; a newer one resets
                         // the snapshot sequence to zero.
                         if(message.epoch<=_epoch)continue;
-                        if(message.data.GetProperty("version").GetInt32()!=21)throw new InvalidOperationException("Game protocol mismatch");
+                        if(message.data.GetProperty("version").GetInt32()!=Protocol.Version)throw new InvalidOperationException("Game protocol mismatch");
                         _peer!.SetTimeout(8,3000,10000);_epoch=message.epoch;_sequence=0;Connected=true;_incoming.Enqueue(message);_joined.TrySetResult();
                     }
                     else if(message.type=="snapshot" && message.epoch==_epoch && message.sequence>_sequence)

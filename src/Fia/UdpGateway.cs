@@ -20,11 +20,11 @@ public partial class UdpGateway : Node
     {
         try
         {
-            _backend=ov("--backend","ws://127.0.0.1:2604"); if(!new Uri(_backend).IsLoopback)throw new InvalidOperationException("Gateway backend must be local");
-            var bind=ov("--udp-bind","127.0.0.1");var cert=ov("--udp-cert");var key=ov("--udp-key");
+            _backend=Arg("--backend","ws://127.0.0.1:2604"); if(!new Uri(_backend).IsLoopback)throw new InvalidOperationException("Gateway backend must be local");
+            var bind=Arg("--udp-bind","127.0.0.1");var cert=Arg("--udp-cert");var key=Arg("--udp-key");
             if(bind!="127.0.0.1" && (cert.Length==0 || key.Length==0))throw new InvalidOperationException("Public UDP listener requires DTLS certificate and key");
             if((cert.Length==0)!=(key.Length==0))throw new InvalidOperationException("Both DTLS files required");
-            UdpGameTransport.Check(_host.CreateHostBound(bind,int.Parse(ov("--udp-port","2605")),80,3));
+            UdpGameTransport.Check(_host.CreateHostBound(bind,int.Parse(Arg("--udp-port","2605")),80,3));
             if(cert.Length>0){var c=new X509Certificate();var k=new CryptoKey();UdpGameTransport.Check(c.Load(cert));UdpGameTransport.Check(k.Load(key));UdpGameTransport.Check(_host.DtlsServerSetup(TlsOptions.Server(k,c)));}
             GD.Print($"FIA_UDP_GATEWAY ready port={_host.GetLocalPort()} dtls={cert.Length>0}");
         }catch(Exception e){GD.PushError(e.Message);GetTree().Quit(1);}
@@ -60,12 +60,12 @@ public partial class UdpGateway : Node
                     if(command.type=="inputs" && (int)evt[3]==1)
                     {
                         if(command.data.ValueKind!=JsonValueKind.Array || command.data.GetArrayLength()>3)throw new InvalidOperationException("Invalid input history");
-                        foreach(var variant in command.data.EnumerateArray())
+                        foreach(var input in command.data.EnumerateArray())
                         {
                             // Each input history repeats up to three inputs, so only sequence
                             // numbers above the last forwarded one pass, dropping duplicates and
                             // reordered copies.
-                            var seq=variant.GetProperty("seq").GetInt64();if(seq>s.LastInput){s.LastInput=seq;_=Forward(s,"input",variant);}
+                            var seq=input.GetProperty("seq").GetInt64();if(seq>s.LastInput){s.LastInput=seq;_=Forward(s,"input",input);}
                         }
                         continue;
                     }
@@ -104,16 +104,16 @@ public partial class UdpGateway : Node
     {
         try
         {
-            if(request.GetProperty("version").GetInt32()!=21)throw new InvalidOperationException("Version mismatch");
-            string String(string key,string fallback="")=>request.TryGetProperty(key,out var v)?v.GetString()??fallback:fallback;
-            s.Backend.Token=String("token");
+            if(request.GetProperty("version").GetInt32()!=Protocol.Version)throw new InvalidOperationException("Version mismatch");
+            string Field(string key,string fallback="")=>request.TryGetProperty(key,out var v)?v.GetString()??fallback:fallback;
+            s.Backend.Token=Field("token");
             // Runs on the backend's thread, hence the lock; each welcome starts a new epoch and
             // discards the pending snapshot so the client never sees old-epoch state.
             s.Backend.RawReceived+=(type,data)=>{lock(s.Gate){if(s.Removed)return;if(type=="snapshot"){s.Snapshot=data;return;}if(type=="welcome"){s.Epoch++;s.Snapshot=null;}if(s.Reliable.Count>=64){s.Failed=true;return;}s.Reliable.Enqueue((type,data,s.Epoch));}};
             s.Backend.Closed+=_=>s.Failed=true;
-            var mode=String("mode","quick");
-            if(mode=="training")await s.Backend.ConnectTraining(_backend,String("course"),request.GetProperty("stage").GetInt32());
-            else if(mode is "create" or "join" or "quick")await s.Backend.Connect(_backend,String("name"),mode,String("roomId"),String("title"),String("mapKey"));
+            var mode=Field("mode","quick");
+            if(mode=="training")await s.Backend.ConnectTraining(_backend,Field("course"),request.GetProperty("stage").GetInt32());
+            else if(mode is "create" or "join" or "quick")await s.Backend.Connect(_backend,Field("name"),mode,Field("roomId"),Field("title"),Field("mapKey"));
             else throw new InvalidOperationException("Invalid join mode");
             // If the session was removed while the join was pending, the backend that just
             // connected is closed here.
@@ -141,5 +141,5 @@ public partial class UdpGateway : Node
         if(!_sessions.Remove(id,out var s))return;lock(s.Gate){s.Removed=true;}if(s.Peer!.IsActive())s.Peer.PeerDisconnectNow();_=s.Backend.Disconnect();
     }
     public override void _ExitTree(){foreach(var id in _sessions.Keys.ToArray())Remove(id);_host.Destroy();_host.Dispose();}
-    internal static string ov(string key,string fallback="")=>OS.GetCmdlineUserArgs().FirstOrDefault(a=>a.StartsWith(key+"="))?[(key.Length+1)..]??fallback;
+    internal static string Arg(string key,string fallback="")=>OS.GetCmdlineUserArgs().FirstOrDefault(a=>a.StartsWith(key+"="))?[(key.Length+1)..]??fallback;
 }

@@ -70,7 +70,7 @@ public partial class UdpTransportVerification : Node
                     connection.RequireUdp = !OS.GetCmdlineUserArgs().Contains("--allow-fallback");
                     connection.Notice += Fail;
                 }
-                // In mixed mode B has no endpoint and no discovery, so line 89 expects B on
+                // In mixed mode B has no endpoint and no discovery, so the transport check below expects B on
                 // WebSocket while A keeps the expected transport.
                 if (OS.GetCmdlineUserArgs().Contains("--mixed"))
                 {
