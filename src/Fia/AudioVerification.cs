@@ -47,8 +47,8 @@ public static class AudioVerification
 
             // A unique settings path keeps this run from overwriting or reading the player's real
             // settings file.
-            var Settings = "user://audio-test-" + Guid.NewGuid() + ".cfg";
-            audio.Initialize(true, Settings);
+            var settings = "user://audio-test-" + Guid.NewGuid() + ".cfg";
+            audio.Initialize(true, settings);
             audio.SetVolume(.37f);
             audio.SetMuted(true);
             // A second instance reading the same file proves the values were written to disk, not
@@ -57,13 +57,13 @@ public static class AudioVerification
             owner.AddChild(restored);
             try
             {
-                restored.Initialize(true, Settings);
+                restored.Initialize(true, settings);
                 Check(Math.Abs(restored.Volume - .37f) < .001f && restored.Muted, "saved settings restore");
             }
             finally
             {
                 restored.QueueFree();
-                DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(Settings));
+                DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(settings));
             }
             // Leaves the shared instance unmuted for the mixer measurements below.
             audio.SetMuted(false);
@@ -85,7 +85,7 @@ public static class AudioVerification
             AudioServer.MoveBus(monitor, 1);
             // Moving the bus can shift indices, so the index is looked up again by name.
             monitor = AudioServer.GetBusIndex("FiaAudioTest");
-            var sfx = AudioServer.GetBusIndex("FiaSfx");
+            var sfx = AudioServer.GetBusIndex(GameAudio.Bus);
             AudioServer.SetBusSend(sfx, "FiaAudioTest");
             AudioEffectCapture capture = new() { BufferLength = 1 };
             AudioServer.AddBusEffect(monitor, capture);
@@ -123,7 +123,7 @@ public static class AudioVerification
                 AudioServer.RemoveBus(monitor);
                 AudioServer.SetBusMute(master, previous);
             }
-            DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(Settings));
+            DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(settings));
 
             owner.GetTree().Quit();
         }

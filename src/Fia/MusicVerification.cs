@@ -71,13 +71,13 @@ public static class MusicVerification
             audio.SetMusicVolume(.31f); audio.SetMusicMuted(true); audio.SetVolume(.52f);
             // A second instance reads the same file, to prove the values were saved and not just
             // held in memory.
-            var restart = new GameAudio();
-            owner.AddChild(restart);
-            restart.Initialize(true, settings);
-            Check(Math.Abs(restart.Volume - .52f) < .001f && restart.Muted &&
-                Math.Abs(restart.MusicVolume - .31f) < .001f && restart.MusicMuted, "independent settings persisted");
-            owner.RemoveChild(restart);
-            restart.Free();
+            var restored = new GameAudio();
+            owner.AddChild(restored);
+            restored.Initialize(true, settings);
+            Check(Math.Abs(restored.Volume - .52f) < .001f && restored.Muted &&
+                Math.Abs(restored.MusicVolume - .31f) < .001f && restored.MusicMuted, "independent settings persisted");
+            owner.RemoveChild(restored);
+            restored.Free();
 
             audio.StartMusic();
             var player = audio.GetNode<AudioStreamPlayer>("MainMusic");
@@ -111,12 +111,12 @@ public static class MusicVerification
             var controls = audio.BuildMusicControls();
             owner.AddChild(controls);
             var slider = controls.GetChildren().OfType<HSlider>().Single();
-            var check = controls.GetChildren().OfType<CheckButton>().Single();
-            slider.Value = 45; check.ButtonPressed = true;
+            var mute = controls.GetChildren().OfType<CheckButton>().Single();
+            slider.Value = 45; mute.ButtonPressed = true;
             Check(Math.Abs(audio.MusicVolume - .45f) < .001f && audio.MusicMuted, "music UI callbacks");
-            Check(slider.FocusMode == Control.FocusModeEnum.None && check.FocusMode == Control.FocusModeEnum.None,
+            Check(slider.FocusMode == Control.FocusModeEnum.None && mute.FocusMode == Control.FocusModeEnum.None,
                 "music controls do not take gameplay focus");
-            check.ButtonPressed = false;
+            mute.ButtonPressed = false;
 
             // The new bus is moved to index 1, so its index changes; it is looked up again by name
             // afterwards.
@@ -126,7 +126,7 @@ public static class MusicVerification
             monitor = AudioServer.GetBusIndex("FiaMusicTest");
             // Music is routed through the capture bus. Finally sends it back to Master, so later
             // runs hear it normally.
-            AudioServer.SetBusSend(AudioServer.GetBusIndex("FiaMusic"), "FiaMusicTest");
+            AudioServer.SetBusSend(AudioServer.GetBusIndex(GameAudio.MusicBus), "FiaMusicTest");
             using var capture = new AudioEffectCapture { BufferLength = 1 };
             AudioServer.AddBusEffect(monitor, capture);
             float full = await Level(owner, audio, capture, 1, false);
@@ -151,7 +151,7 @@ public static class MusicVerification
         finally
         {
             audio.StopMusic(); audio.Reset();
-            int music = AudioServer.GetBusIndex("FiaMusic");
+            int music = AudioServer.GetBusIndex(GameAudio.MusicBus);
             if (music >= 0) AudioServer.SetBusSend(music, "Master");
             // Only removed when creation got this far, since monitor stays -1 until then.
             if (monitor >= 0) AudioServer.RemoveBus(monitor);
