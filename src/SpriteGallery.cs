@@ -39,10 +39,10 @@ public partial class SpriteGallery : Node2D {
 			// FrameCount.
 			for (int i = 0; i < _sprite.Actions.Length; i++) _visited.Add($"{i}:{_sprite.FrameIndex(i, _elapsed)}");
 			// Longest action loop in seconds, e.g. 12 frames at 100 ms gives 1.2.
-			double total = _sprite.Actions.Max(a => a.DurationMs * a.Frames.Length) / 1000.0;
+			double longestLoop = _sprite.Actions.Max(a => a.DurationMs * a.Frames.Length) / 1000.0;
 			// Waiting two longest loops plus one second lets every action cycle through all its
 			// frames at least once.
-			if (!_done && (_smoke || _capture.Length > 0) && _elapsed > total * 2.0 + 1.0) {
+			if (!_done && (_smoke || _capture.Length > 0) && _elapsed > longestLoop * 2.0 + 1.0) {
 				// Set before quitting so a late frame cannot run the check or start a second
 				// capture.
 				_done = true;

@@ -52,7 +52,7 @@ public sealed class CharacterVisual : IDisposable
     private readonly Dictionary<int, LegacySprite> _sprites = [];
     private readonly Dictionary<string, LegacySprite> _effects = [];
     private readonly Dictionary<string, int[]> _palettes = [];
-    private readonly Dictionary<(int p, int a, int f), Texture2D> _snowTextures = [];
+    private readonly Dictionary<(int palette, int action, int frame), Texture2D> _snowTextures = [];
     private int[][] _teamPalettes = [];
     private readonly Dictionary<(int id, int team), Texture2D> _portraits = [];
     private readonly Dictionary<(int id, int team, int action, int frame), Texture2D> _teamTextures = [];
@@ -135,27 +135,27 @@ public sealed class CharacterVisual : IDisposable
         // level/5, falling back to the initial level when there is no player.
         if (c.levels.speed.max == 5) yield return p?.snowSpeedLevel == 5
             ? "Fast snow ACTIVE"
-            : "Blue glove" + " " + (p?.snowSpeedLevel ?? c.levels.speed.initial) + "/5";
+            : "Blue glove " + (p?.snowSpeedLevel ?? c.levels.speed.initial) + "/5";
         if (c.levels.range.max == 5) yield return p?.rangeLevel == 5
             ? "Long range ACTIVE"
-            : "Purple glove" + " " + (p?.rangeLevel ?? c.levels.range.initial) + "/5";
+            : "Purple glove " + (p?.rangeLevel ?? c.levels.range.initial) + "/5";
         if (c.levels.move.max == 5) yield return p?.moveLevel == 5
             ? "Fast move ACTIVE"
-            : "Shoes" + " " + (p?.moveLevel ?? c.levels.move.initial) + "/5";
+            : "Shoes " + (p?.moveLevel ?? c.levels.move.initial) + "/5";
         if (c.levels.snow.max == 5) yield return p?.snowLevel == 5
             ? "Double damage ON"
-            : "Green glove" + " " + (p?.snowLevel ?? c.levels.snow.initial) + "/5";
+            : "Green glove " + (p?.snowLevel ?? c.levels.snow.initial) + "/5";
     }
 
     public void DrawEffect(Node2D canvas, Vector2 pos, PlayerView p, Snapshot state)
     {
         if (p.hp <= 0 || p.fullupTick < 0 || !_effects.TryGetValue(p.fullupKind, out var e)) return;
-        var effect = e.Actions[0];
+        var action = e.Actions[0];
         // Ticks per frame = ceil(durationMs * tickRate / 1000), at least 1; e.g. 100 ms at 30
         // ticks/s gives 3 ticks per frame.
-        var index = (state.tick - p.fullupTick) / Math.Max(1, (int)Math.Ceiling(effect.DurationMs * state.tickRate / 1000d));
+        var index = (state.tick - p.fullupTick) / Math.Max(1, (int)Math.Ceiling(action.DurationMs * state.tickRate / 1000d));
         // Once the index passes the last frame, the effect stops being drawn.
-        if (index >= 0 && index < effect.Frames.Length) e.DrawFrame(canvas, 0, index, pos);
+        if (index >= 0 && index < action.Frames.Length) e.DrawFrame(canvas, 0, index, pos);
     }
 
     public void DrawSnow(Node2D canvas, LegacySprite sprite, SnowView b, Vector2 pos, float opacity = 1)

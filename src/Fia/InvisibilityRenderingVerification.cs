@@ -7,14 +7,14 @@ namespace Fia;
 
 public partial class InvisibilityRenderingVerification : Node2D
 {
-    private LegacySprite? _snow;
+    private LegacySprite? _character;
     private Texture2D? _team;
     private readonly WorldDrawLayer _effect = new(), _wall = new();
 
     public override void _Ready()
     {
-        _snow = LegacySprite.Load("res://assets/legacy/characters/0");
-        _team = TeamPalette.Texture(_snow.Actions[1].Frames[0], TeamPalette.Load()[2]);
+        _character = LegacySprite.Load("res://assets/legacy/characters/0");
+        _team = TeamPalette.Texture(_character.Actions[1].Frames[0], TeamPalette.Load()[2]);
         // _wall is added after _effect so it draws on top.
         AddChild(_effect); AddChild(_wall);
         _ = Verify();
@@ -22,7 +22,7 @@ public partial class InvisibilityRenderingVerification : Node2D
 
     public override void _Draw()
     {
-        if (_snow == null)
+        if (_character == null)
             return;
         DrawRect(new Rect2(0, 0, 1120, 800), new("102030"));
         DrawString(ThemeDB.FallbackFont, new(65, 110), "Character transparency / foreground occlusion", fontSize: 26);
@@ -34,13 +34,13 @@ public partial class InvisibilityRenderingVerification : Node2D
                 for (int x = -64; x < 64; x += 8)
                     DrawRect(new(b + new Vector2(x, y), new(8, 8)), (x + y) / 8 % 2 == 0 ? new("459bb7") : new("d3bc86"));
             DrawString(ThemeDB.FallbackFont, b + new Vector2(-80, 105), labels[c], fontSize: 16);
-            var frame = _snow.Actions[1].Frames[0];
+            var frame = _character.Actions[1].Frames[0];
             if (c == 1 || c == 2)
                 DrawTexture(_team!, b + frame.Offset, new(1, 1, 1, c == 1 ? 1f : 15f / 32));
         }
         _effect.SetPaint((_, effect) =>
         {
-            effect.Add(_snow, new SnowView { action = 1, frame = 0 }, new(920, 320));
+            effect.Add(_character, new SnowView { action = 1, frame = 0 }, new(920, 320));
             _effect.Front(front => front.DrawRect(new(912, 280, 16, 8), new("32ef70")));
         });
         _wall.SetPaint((canvas, _) => canvas.DrawRect(new(900, 300, 40, 20), new("ef4269")));
@@ -96,5 +96,5 @@ public partial class InvisibilityRenderingVerification : Node2D
         catch (Exception e) { GD.PushError(e.ToString()); GetTree().Quit(1); }
     }
 
-    public override void _ExitTree() { _team?.Dispose(); _snow?.Dispose(); }
+    public override void _ExitTree() { _team?.Dispose(); _character?.Dispose(); }
 }

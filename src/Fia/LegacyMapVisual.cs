@@ -28,10 +28,10 @@ public sealed class LegacyMapVisual : IDisposable
   if(!Godot.FileAccess.FileExists(root+"map.json")) throw new InvalidOperationException("Training assets missing. Run npm run assets:runtime.");
   using var doc=JsonDocument.Parse(Godot.FileAccess.GetFileAsString(root+"map.json"));
   var map=doc.RootElement.GetProperty("map");
-  var file=doc.RootElement.GetProperty("revision").GetString();
+  var revision=doc.RootElement.GetProperty("revision").GetString();
   // The revision must match the server and also be the SHA-256 of the raw "map" JSON text, so any
   // edit to the map body without a new revision fails here.
-  if(file!=expected.revision || Hash(Encoding.UTF8.GetBytes(map.GetRawText()))!=file) throw new InvalidOperationException("Training map differs from server. Regenerate matching assets.");
+  if(revision!=expected.revision || Hash(Encoding.UTF8.GetBytes(map.GetRawText()))!=revision) throw new InvalidOperationException("Training map differs from server. Regenerate matching assets.");
   var data=JsonSerializer.Deserialize<ArenaMap>(map);
   if(data.id!=expected.id || data.width!=expected.width || data.height!=expected.height || data.legacy?.version!=1) throw new InvalidOperationException("Invalid training map manifest");
   var visual=new LegacyMapVisual(data.legacy);
@@ -61,7 +61,7 @@ public sealed class LegacyMapVisual : IDisposable
     visual._wallSprite=LegacySprite.Load("res://assets/legacy/wall-destroy");
     if(visual._wallSprite==null || visual._wallSprite.SourceHash!=data.legacy.wallEffect.sourceHash) throw new InvalidOperationException("Wall effect assets differ from server");
    }
-   GD.Print($"FIA_MAP_LOADED id={data.id} revision={file} cells={data.legacy.h1.Length} buildings={data.legacy.buildings.Length}");
+   GD.Print($"FIA_MAP_LOADED id={data.id} revision={revision} cells={data.legacy.h1.Length} buildings={data.legacy.buildings.Length}");
    return visual;
   }
   catch{ visual.Dispose(); throw; }
@@ -70,8 +70,7 @@ public sealed class LegacyMapVisual : IDisposable
  {
   var now=state.groundTiles;
   // Draw ground using base commands if available
-  var grounded = _data.baseCommands.Any(c=>c.kind=="ground");
-  if(grounded)
+  if(_data.baseCommands.Any(c=>c.kind=="ground"))
     foreach(var c in _data.baseCommands.Where(c=>c.kind=="ground")) DrawBaseCommand(canvas,origin,c,state);
   else
     canvas.DrawTexture(_textures["ground.png"],origin);

@@ -42,8 +42,7 @@ public partial class MatchResults : Control
     /// </summary>
     public static string Outcome(Snapshot state, string me)
     {
-        MatchResult result = state.result;
-        return result?.rows.FirstOrDefault(row => row.id == me)?.outcome.ToUpperInvariant() ??
+        return state.result?.rows.FirstOrDefault(row => row.id == me)?.outcome.ToUpperInvariant() ??
                (state.winnerTeam >= 0 ? $"TEAM {state.winnerTeam + 1} WINS" : "DRAW");
     }
 
@@ -107,8 +106,8 @@ public partial class MatchResults : Control
         // Both the logical and the physical keycode are checked, so Esc works on remapped layouts.
         // Key repeats are ignored.
         if (IsVisibleInTree() && !Celebrating(_state) && inputEvent is InputEventKey key &&
-            key.Pressed && !key.Echo && ((Key)key.Keycode == Key.Escape ||
-            (Key)key.PhysicalKeycode == Key.Escape))
+            key.Pressed && !key.Echo && (key.Keycode == Key.Escape ||
+            key.PhysicalKeycode == Key.Escape))
         {
             // Marks the event handled before the close starts, so Esc does not also reach other
             // handlers.
@@ -129,7 +128,7 @@ public partial class MatchResults : Control
         if (result == null) return;
         var bright = new Color("edf6ff");
         var muted = new Color("acc3da");
-        var gold = new Color("79e5ff");
+        var accent = new Color("79e5ff");
         // During the banner only a small centred card is drawn, not the scoreboard.
         if (Celebrating(_state))
         {
@@ -149,7 +148,7 @@ public partial class MatchResults : Control
         }
         DrawRect(new Rect2(Vector2.Zero, Size), new Color("101d2e"));
         DrawRect(new Rect2(Vector2.Zero, Size), new Color("688fac"), false, 2);
-        Text(24, 38, result.winnerTeam < 0 ? "ROUND DRAW" : $"TEAM {result.winnerTeam + 1} WINS", 26, gold);
+        Text(24, 38, result.winnerTeam < 0 ? "ROUND DRAW" : $"TEAM {result.winnerTeam + 1} WINS", 26, accent);
         string reason = result.reason == "time-limit" ? "Time limit" : result.reason == "opponent-left" ? "Opponent left" : "Match complete";
         Text(24, 65, $"ROUND {result.round:00}  /  {reason}", 14, muted);
         string[] headers = { "RANK", "PLAYER", "TEAM", "RESULT", "DEALT", "TAKEN", "KOs", "SCORE", "FICE" };
@@ -169,11 +168,11 @@ public partial class MatchResults : Control
             string[] values = { row.rank.ToString(), name, $"{row.team + 1}", row.outcome.ToUpperInvariant(), row.damageDealt.ToString(), row.damageTaken.ToString(), row.kills.ToString(), row.score.ToString(), row.gemMoney.ToString() };
             // Team is clamped to 0..7 before the colour lookup, so an out-of-range team still
             // picks a colour.
-            for (int col = 0; col < values.Length; col++) Text(columns[col], y + 24, values[col], col == 7 ? 18 : 15, col == 7 ? gold : col == 2 ? LobbyPanel.TeamColors[Math.Clamp(row.team, 0, 7)] : bright);
+            for (int col = 0; col < values.Length; col++) Text(columns[col], y + 24, values[col], col == 7 ? 18 : 15, col == 7 ? accent : col == 2 ? LobbyPanel.TeamColors[Math.Clamp(row.team, 0, 7)] : bright);
         }
         // Rounded up, so 1 remaining tick at 20 ticks per second shows 1s, not 0s.
         int seconds = (int)Math.Ceiling(_state.resultRemainingTicks / (double)Math.Max(1, _state.tickRate));
-        Text(24, 548, $"Returning to Waiting Room in {seconds}s", 19, gold);
+        Text(24, 548, $"Returning to Waiting Room in {seconds}s", 19, accent);
         Text(24, 582, "Score: dealt + KOs x5 + win 6 / other 1. FICE: gems x10, this round only.", 13, muted);
     }
 }

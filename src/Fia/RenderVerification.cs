@@ -118,10 +118,10 @@ public partial class RefractionVerification : Node2D
                 var bg = image.GetPixel(140 + x, 320 + y);
                 // Summed channel difference from the plain cell at the same offset, 0 to 3 per
                 // pixel. All cells share one checkerboard, so only the sprite differs.
-                double d(Color c) => Math.Abs(c.R-bg.R)+Math.Abs(c.G-bg.G)+Math.Abs(c.B-bg.B);
-                baseline += d(image.GetPixel(400 + x, 320 + y));
-                fullAlpha += d(image.GetPixel(660 + x, 320 + y));
-                if (d(image.GetPixel(920 + x, 320 + y)) > .01) ++changed;
+                double Distance(Color c) => Math.Abs(c.R-bg.R)+Math.Abs(c.G-bg.G)+Math.Abs(c.B-bg.B);
+                baseline += Distance(image.GetPixel(400 + x, 320 + y));
+                fullAlpha += Distance(image.GetPixel(660 + x, 320 + y));
+                if (Distance(image.GetPixel(920 + x, 320 + y)) > .01) ++changed;
             }
             // At 15/32 alpha the ally cell should differ by about 47% as much as the opaque one,
             // so 35–65% passes. At least 5 refracted pixels must move.

@@ -148,13 +148,13 @@ public sealed class SnowPresentation
                 action++;
             }
             if (action >= impactSprite.Actions.Length) continue;
-            var action2 = impactSprite.Actions[action];
-            int frame = (int)(age / Period(action2,_rate,impact.kind));
+            var stageAction = impactSprite.Actions[action];
+            int frame = (int)(age / Period(stageAction,_rate,impact.kind));
             // Only the Lockdown loop wraps; every other stage ends after its last shown frame.
-            if(impact.kind==(int)WeaponKind.Lockdown&&action==2) frame%=action2.Frames.Length;
+            if(impact.kind==(int)WeaponKind.Lockdown&&action==2) frame%=stageAction.Frames.Length;
             // The final frame is treated as the end marker and is not drawn, except for Lockdown
             // or Trap stage 2.
-            if (frame < action2.Frames.Length - ((impact.kind is (int)WeaponKind.Lockdown or (int)WeaponKind.Trap) && action == 2 ? 0 : 1))
+            if (frame < stageAction.Frames.Length - ((impact.kind is (int)WeaponKind.Lockdown or (int)WeaponKind.Trap) && action == 2 ? 0 : 1))
                 yield return new SnowView { id=impact.id, owner=impact.owner, kind=impact.kind, x=impact.x, y=impact.y, action=action, frame=frame, palette=impact.palette };
         }
     }
@@ -219,18 +219,18 @@ public sealed class SnowPresentation
         p.Receive(new Snapshot{tick=20,round=1,tickRate=60,phase="playing",impacts=[longImpact]}); p.Advance(.15);
         Check(p.Samples(sprite,null).Single().id==2,"burst delivered even if entire flight falls between snapshots");
 
-        foreach(int rail in new[]{1,3,5,7,9})
+        foreach(int size in new[]{1,3,5,7,9})
         {
-            var rail6=new SnowPresentation(); rail6.Receive(new Snapshot{tick=1,round=1,tickRate=60,phase="playing"});
-            var raw=new SnowImpact{id=rail,tick=4,round=1,action=rail,palette=6}; rail6.Receive(new Snapshot{tick=8,round=1,tickRate=60,phase="playing",impacts=[raw]});
+            var sizedBurst=new SnowPresentation(); sizedBurst.Receive(new Snapshot{tick=1,round=1,tickRate=60,phase="playing"});
+            var raw=new SnowImpact{id=size,tick=4,round=1,action=size,palette=6}; sizedBurst.Receive(new Snapshot{tick=8,round=1,tickRate=60,phase="playing",impacts=[raw]});
             // Writes render time directly to sample chosen frames without running Advance.
-            rail6._time=4+Period(sprite.Actions[rail],60)*2+.5; Check(rail6.Samples(sprite,null).Single().frame==2,"original per-size burst timing");
-            rail6._time=4+Period(sprite.Actions[rail],60)*(sprite.Actions[rail].Frames.Length-1); Check(!rail6.Samples(sprite,null).Any(),"source destroy end frame");
+            sizedBurst._time=4+Period(sprite.Actions[size],60)*2+.5; Check(sizedBurst.Samples(sprite,null).Single().frame==2,"original per-size burst timing");
+            sizedBurst._time=4+Period(sprite.Actions[size],60)*(sprite.Actions[size].Frames.Length-1); Check(!sizedBurst.Samples(sprite,null).Any(),"source destroy end frame");
         }
 
-        var bomb=new SnowPresentation();
-        bomb.Receive(new Snapshot{tick=12,round=1,tickRate=60,phase="playing",snowballs=[new(){id=8,kind=(int)WeaponKind.Bound,bornTick=0,x=20,vx=-6,trail=[new(){tick=6,x=30},new(){tick=7,x=36},new(){tick=8,x=30},new(){tick=12,x=20}]}]});
-        bomb._time=7.5; Check(Math.Abs(bomb.Samples(null).Single().x-33)<.01,"Bound uses confirmed bounce segments");
+        var bounce=new SnowPresentation();
+        bounce.Receive(new Snapshot{tick=12,round=1,tickRate=60,phase="playing",snowballs=[new(){id=8,kind=(int)WeaponKind.Bound,bornTick=0,x=20,vx=-6,trail=[new(){tick=6,x=30},new(){tick=7,x=36},new(){tick=8,x=30},new(){tick=12,x=20}]}]});
+        bounce._time=7.5; Check(Math.Abs(bounce.Samples(null).Single().x-33)<.01,"Bound uses confirmed bounce segments");
         using var bombSprite=LegacySprite.Load("res://assets/legacy/weapons/snowbomb.ksp")??throw new Exception("Missing bomb");
         using var empSprite=LegacySprite.Load("res://assets/legacy/weapons/shockwave.ksp")??throw new Exception("Missing EMP");
         LegacySprite weapon(int kind)=>kind==(int)WeaponKind.SnowBomb?bombSprite:kind==(int)WeaponKind.EMP?empSprite:null;
@@ -240,13 +240,13 @@ public sealed class SnowPresentation
             presentation.Receive(new Snapshot{tick=1,round=1,tickRate=60,phase="playing"});
             var hit=new SnowImpact{id=kind,kind=kind,tick=4,round=1,action=1};
             presentation.Receive(new Snapshot{tick=8,round=1,tickRate=60,phase="finished",impacts=[hit]});
-            var sprite2=weapon(kind); double offset=0;
-            for(int action=1;action<sprite2.Actions.Length;action++)
+            var weaponSprite=weapon(kind); double offset=0;
+            for(int action=1;action<weaponSprite.Actions.Length;action++)
             {
-                presentation._time=4+offset+Period(sprite2.Actions[action],60)*2;
+                presentation._time=4+offset+Period(weaponSprite.Actions[action],60)*2;
                 var view=presentation.Samples(sprite,weapon).Single();
                 Check(view.kind==kind&&view.action==action&&view.frame==2,"special action timing after final hit");
-                offset += (sprite2.Actions[action].Frames.Length-1)*Period(sprite2.Actions[action],60);
+                offset += (weaponSprite.Actions[action].Frames.Length-1)*Period(weaponSprite.Actions[action],60);
             }
             presentation._time=4+offset; Check(!presentation.Samples(sprite,weapon).Any(),"special blast ends without looping");
         }

@@ -14,7 +14,7 @@ namespace Fia;
 /// </summary>
 public static class TeamPaletteVerification {
   public static void Run() {
-    var source = TeamPalette.Load();
+    var palettes = TeamPalette.Load();
     var pixels = new byte[65536 * 4];
     for (var value = 0; value < 65536; value++) {
       var offset = value * 4;
@@ -27,7 +27,7 @@ public static class TeamPaletteVerification {
       // being left alone.
       pixels[offset + 3] = (byte)(value % 257 == 0 ? 0 : 255);
     }
-    foreach (var palette in source) {
+    foreach (var palette in palettes) {
       var updated = (byte[])pixels.Clone();
       TeamPalette.Recolor(updated, palette);
       for (var value = 0; value < 65536; value++) {
@@ -38,7 +38,7 @@ public static class TeamPaletteVerification {
         var expected = pixels[offset + 3] != 0 && index == ((value << 3) & 0xFF & (value >> 3 & 0xF8)) ? palette[index] : value;
         // Re-encodes the expected value the same way the input was built, so a byte-exact match is
         // required on all four channels.
-        Pass(updated[offset]==((expected>>11)<<3|expected>>13)&&updated[offset+1]==(((expected>>5)&0x3F)<<2|((expected>>9)&3))&&updated[offset+2]==((expected&0x1F)<<3|((expected&0x1F)>>2))&&updated[offset+3]==pixels[offset+3],"RGB565/alpha mismatch");
+        Check(updated[offset]==((expected>>11)<<3|expected>>13)&&updated[offset+1]==(((expected>>5)&0x3F)<<2|((expected>>9)&3))&&updated[offset+2]==((expected&0x1F)<<3|((expected&0x1F)>>2))&&updated[offset+3]==pixels[offset+3],"RGB565/alpha mismatch");
       }
     }
     using var document = JsonDocument.Parse(FileAccess.GetFileAsString("res://assets/legacy/forest/map.json"));
@@ -47,12 +47,12 @@ public static class TeamPaletteVerification {
     for (var id = 0; id < 9; id++) {
       // Hashing the raw image bytes means two teams count as distinct only if their pixel data
       // differs.
-      Pass(Enumerable.Range(0, 8).Select(team => { using var image = visuals.Portrait(id,team).GetImage(); return Convert.ToHexString(SHA256.HashData(image.GetData())); }).Distinct().Count()==8,"Eight distinct team portraits for character "+id);
+      Check(Enumerable.Range(0, 8).Select(team => { using var image = visuals.Portrait(id,team).GetImage(); return Convert.ToHexString(SHA256.HashData(image.GetData())); }).Distinct().Count()==8,"Eight distinct team portraits for character "+id);
       // Reference equality passes only when the second request returns the cached texture rather
       // than a new one.
-      Pass(visuals.Portrait(id,0)==visuals.Portrait(id,0),"Portrait cache");
+      Check(visuals.Portrait(id,0)==visuals.Portrait(id,0),"Portrait cache");
     }
     GD.Print("PASS all 65536 RGB565 values x 8 source palettes, transparency/non-palette preservation, 9 characters x 8 distinct team portraits, cache reuse");
   }
-  internal static void Pass(bool ok,string message){if(!ok)throw new Exception(message);}
+  internal static void Check(bool ok,string message){if(!ok)throw new Exception(message);}
 }
