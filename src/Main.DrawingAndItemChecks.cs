@@ -29,8 +29,8 @@ public partial class Main : Node2D
                 {
                     // Without a local player the team is -1, which matches no real team, so every
                     // kind 6 snowball goes to refraction.
-                    int owner = _state.players.FirstOrDefault(q => q.id == _playerId)?.team ?? -1;
-                    if (_state.players.FirstOrDefault(q => q.id == b.owner)?.team == owner) _characters.DrawSnow(canvas, s, b, p, 0.46875f);
+                    int viewerTeam = _state.players.FirstOrDefault(q => q.id == _playerId)?.team ?? -1;
+                    if (_state.players.FirstOrDefault(q => q.id == b.owner)?.team == viewerTeam) _characters.DrawSnow(canvas, s, b, p, 0.46875f);
                     else refraction.Add(s, b, p);
                 }
                 else _characters.DrawSnow(canvas, s, b, p);
@@ -63,11 +63,11 @@ public partial class Main : Node2D
             {
                 // Frame time per speed setting: speed 0 gives 80 ms per frame and speed 2 gives 20
                 // ms; a Speed outside 0..2 would index past the array.
-                double ms = new[] { 80, 50, 20 }[_controls.Speed] / 1000d;
+                double frameSeconds = new[] { 80, 50, 20 }[_controls.Speed] / 1000d;
                 int action = _controls.Pin ? 1 : 0;
                 // For example, elapsed 1.0 s at 50 ms gives frame 20, wrapped by the action's
                 // frame count.
-                _aimSprite.DrawFrame(canvas, action, (int)(_elapsed / ms) % _aimSprite.Actions[action].Frames.Length, aimPoint);
+                _aimSprite.DrawFrame(canvas, action, (int)(_elapsed / frameSeconds) % _aimSprite.Actions[action].Frames.Length, aimPoint);
             }
             else
             {
@@ -115,12 +115,12 @@ public partial class Main : Node2D
         bool invisible = p.invisibleTicks > 0;
         // Only invisible players on a different team count as enemies; a missing local player
         // gives team -1, so every invisible player is hidden.
-        bool enemy = invisible && p.team != (_state.players.FirstOrDefault(v => v.id == _playerId)?.team ?? -1);
+        bool hiddenEnemy = invisible && p.team != (_state.players.FirstOrDefault(v => v.id == _playerId)?.team ?? -1);
         Vector2 pos = Origin + _positions.GetValueOrDefault(p.id, new Vector2(p.x, p.y));
         // The team index is clamped to 0..7 so a bad team value cannot index past the colour
         // table.
         Color color = LobbyPanel.TeamColors[Math.Clamp(p.team, 0, 7)];
-        if (!enemy) canvas.DrawCircle(pos + new Vector2(3, 5), 17, new Color(.1f, .2f, .3f, .15f));
+        if (!hiddenEnemy) canvas.DrawCircle(pos + new Vector2(3, 5), 17, new Color(.1f, .2f, .3f, .15f));
         if (p.id == _playerId) canvas.DrawArc(pos, 23, 0, Mathf.Tau, 32, new Color("ffffff"), 2, true);
         LegacySprite sprite = _characters.Sprite(p.characterId) ?? _sprite;
         // A sprite is drawn either for a server action or for a local animation entry, which
@@ -147,7 +147,7 @@ public partial class Main : Node2D
                     // standing player.
                     if (!_prediction.Moved) frame = 0;
                 }
-                if (enemy) refraction.Add(sprite, new() { action = action, frame = frame }, pos);
+                if (hiddenEnemy) refraction.Add(sprite, new() { action = action, frame = frame }, pos);
                 else _characters.DrawCharacter(canvas, sprite, p.characterId, p.team, action, frame, pos, shocked, invisible ? .46875f : 1);
             }
             else
@@ -161,19 +161,19 @@ public partial class Main : Node2D
             canvas.DrawCircle(pos, 16, p.hp > 0 ? color : Muted);
             canvas.DrawCircle(pos + new Vector2(p.aimX, p.aimY) * 7, 6, Colors.White);
         }
-        ((WorldDrawLayer)canvas).Front(front => DrawPlayerEffects(front, p, pos, drawn, color, enemy));
+        ((WorldDrawLayer)canvas).Front(front => DrawPlayerEffects(front, p, pos, drawn, color, hiddenEnemy));
     }
 
-    private void DrawPlayerEffects(Node2D canvas, PlayerView p, Vector2 pos, bool drawn, Color color, bool enemy)
+    private void DrawPlayerEffects(Node2D canvas, PlayerView p, Vector2 pos, bool drawn, Color color, bool hiddenEnemy)
     {
         void Text(Vector2 at, string text, int size, Color tint) => canvas.DrawString(ThemeDB.FallbackFont, at, text, fontSize: size, modulate: tint);
         _items.DrawEffects(canvas, pos, p, _state);
         _characters.DrawEffect(canvas, pos, p, _state);
         _weapons.DrawIce(canvas, p, pos);
-        _items.DrawRewards(canvas, pos, p, _state, enemy);
+        _items.DrawRewards(canvas, pos, p, _state, hiddenEnemy);
         // Rewards above are still drawn for hidden enemies, but their name, status and health are
         // not.
-        if (enemy) return;
+        if (hiddenEnemy) return;
         if (p.slowed) Text(pos + new Vector2(-25, 32), "SLOWED", 11, new Color("75502d"));
         // Labels move up when a combo is active, leaving room for the combo display above the
         // sprite.
@@ -242,7 +242,7 @@ public partial class Main : Node2D
                 // The combo fixture grants three reward items and the gem fixture grants one;
                 // pickup waits for that exact count.
                 int count = mode == "combo" ? 3 : 1;
-                // Act's second argument is held at 1 to walk onto the fixture and reset to 0 to
+                // RewardsInput's x is held at 1 to walk onto the fixture and reset to 0 to
                 // stop.
                 await RewardsInput(false, 1f);
                 await RewardsUntil(() => RewardsSelf().inventory.Any(s => s.kind == 9 && s.count == count), "pickup");

@@ -45,7 +45,7 @@ public partial class Main : Node2D
         }
         _audio.LayoutMusicControls(!_lobby.Visible);
         _worldLayers.Position = WorldOffset; _worldLayers.Scale = Vector2.One * WorldScale;
-        _hud.SetPaint(PlayingView ? DrawGameHud : null); _settings.Visible = PlayingView; _playNotice.Visible = PlayingView && !_settingsOpen && _elapsed < _noticeUntil;
+        _hud.SetPaint(PlayingView ? DrawGameHud : null); _settingsButton.Visible = PlayingView; _playNotice.Visible = PlayingView && !_settingsOpen && _elapsed < _noticeUntil;
         // These controls are always hidden after the earlier visibility logic, whichever view is
         // showing.
         _server.Hide(); _name.Hide(); if (_galleryButton != null) _galleryButton.Hide();
@@ -223,9 +223,9 @@ public partial class Main : Node2D
         // Slot 4 is the equipped item and 0 to 3 are inventory slots; any other slot, or a dead or
         // missing player, sends nothing.
         if (!_network.Connected || _state.phase != "playing" || me == null || me.hp <= 0 || slot is < 0 or > 4) return;
-        var inventory = slot == 4 ? me.equipped : me.inventory.ElementAtOrDefault(slot);
-        if (inventory == null || inventory.count < 1) return;
-        try { await _network.UseItem(_itemSequence++, _state.round, slot, inventory.kind); }
+        var item = slot == 4 ? me.equipped : me.inventory.ElementAtOrDefault(slot);
+        if (item == null || item.count < 1) return;
+        try { await _network.UseItem(_itemSequence++, _state.round, slot, item.kind); }
         catch (Exception e) { _status = "Item use failed: " + e.Message; PlayNotice(_status); }
     }
 

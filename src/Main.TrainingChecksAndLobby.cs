@@ -12,7 +12,7 @@ public partial class Main : Node2D
     private async Task VerifyStableSoundControls(string phase)
     {
         LocalRequire(!_settingsOpen, "sound settings should begin closed");
-        _settings.EmitSignal(BaseButton.SignalName.Pressed);
+        _settingsButton.EmitSignal(BaseButton.SignalName.Pressed);
         string previousHash = null;
         int frames = 0;
         ulong deadline = Time.GetTicksMsec() + 1000uL;
@@ -30,7 +30,7 @@ public partial class Main : Node2D
             previousHash = hash;
             frames += 1;
         }
-        _settings.EmitSignal(BaseButton.SignalName.Pressed);
+        _settingsButton.EmitSignal(BaseButton.SignalName.Pressed);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
         LocalRequire(!_audioPanel.IsVisibleInTree(), "sound settings close");
         // Checked after closing so the panel is closed even when too few frames ran in the

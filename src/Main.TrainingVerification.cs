@@ -51,10 +51,10 @@ public partial class Main
                 if (course == "tutorial")
                 {
                     SelectionRequire(!_state.training.autoAmmo, "intro supply stays normal");
-                    await Aim(0);
+                    await WaitForGaugeSnow(0);
                     for (var frame = 0; frame < 500 && _state.training.status == "active"; frame++)
                     {
-                        var seq = _sequence++; await _network.Input(seq, 0f, 1f, 0f, 1f, false);
+                        await _network.Input(_sequence++, 0f, 1f, 0f, 1f, false);
                         await ToSignal(GetTree().CreateTimer(1.0 / 60.0), SceneTreeTimer.SignalName.Timeout);
                     }
                     await WaitForTraining(() => _state.training.status == "passed");
@@ -65,17 +65,17 @@ public partial class Main
                     await WaitForTraining(() => _state.phase == "playing");
                     for (var frame = 0; frame < 500 && _state.training.status == "active"; frame++)
                     {
-                        var seq = _sequence++; await _network.Input(seq, 0f, 0f, 0f, 1f, true);
+                        await _network.Input(_sequence++, 0f, 0f, 0f, 1f, true);
                         await ToSignal(GetTree().CreateTimer(1.0 / 60.0), SceneTreeTimer.SignalName.Timeout);
                     }
                     await WaitForTraining(() => _state.training.status == "passed");
-                    await Aim(1);
+                    await WaitForGaugeSnow(1);
                     await Shot("04-pick-passed");
                 }
                 else
                 {
                     SelectionRequire(_state.training.autoAmmo, "training automatic supply flag");
-                    await Aim(3);
+                    await WaitForGaugeSnow(3);
                     await ShootOnce(); await ShootOnce();
                     await WaitForTraining(() => course == "dodge" ? _state.training.hazards.Length != 0 : _state.training.targets.Length != 0);
                     await Shot(course + "-active");

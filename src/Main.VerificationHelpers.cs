@@ -144,7 +144,7 @@ public partial class Main : Node2D
     /// <summary>
     /// Waits until the gauge drawn under the local player shows this much snow, the ammunition HUD.
     /// </summary>
-    private Task Aim(int snow) => WaitForTraining(() => _characterGauge.Drawn.TryGetValue(_playerId, out var drawn) && drawn.snow == snow);
+    private Task WaitForGaugeSnow(int snow) => WaitForTraining(() => _characterGauge.Drawn.TryGetValue(_playerId, out var drawn) && drawn.snow == snow);
 
     /// <summary>
     /// Instructor courses render a hit on the instructor; the dodge course renders hazards past

@@ -13,7 +13,7 @@ public partial class Main : Node2D
     MatchResults _results;
 
     Control _audioPanel, _musicPanel;
-    Button _settings;
+    Button _settingsButton;
     bool _settingsOpen;
     Label _playNotice;
     double _noticeUntil;
@@ -91,8 +91,8 @@ public partial class Main : Node2D
             // Embedded play area and visible audio button.
             BoundRequire(WorldScale > 1 && WorldOffset.X >= 176 && WorldOffset.Y >= 0,
                 "map enlarged and fully inside play area");
-            BoundRequire(_settings.IsVisibleInTree() &&
-                _settings.GetGlobalRect().Position.DistanceTo(new Vector2(16, 698)) < 1,
+            BoundRequire(_settingsButton.IsVisibleInTree() &&
+                _settingsButton.GetGlobalRect().Position.DistanceTo(new Vector2(16, 698)) < 1,
                 "sound settings button visible in sidebar");
             using (Image image = GetViewport().GetTexture().GetImage())
             {

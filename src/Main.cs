@@ -124,7 +124,7 @@ public partial class Main : Node2D
 		_lobby.Build();
 		_musicPanel = _audio.BuildMusicControls();
 		AddChild(_musicPanel);
-		_settings = ButtonAt(new Vector2(16, 698), new Vector2(142, 34), "소리 설정",
+		_settingsButton = ButtonAt(new Vector2(16, 698), new Vector2(142, 34), "소리 설정",
 			() => { _settingsOpen = !_settingsOpen; return Task.CompletedTask; });
 		_playNotice = new Label { Position = new Vector2(16, 606), Size = new Vector2(142, 82), AutowrapMode =
 			TextServer.AutowrapMode.WordSmart, MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -132,10 +132,10 @@ public partial class Main : Node2D
 		AddChild(_playNotice);
 		_results = new MatchResults { ReturnToWaiting = _network.Rematch };
 		AddChild(_results);
-		var training = new CanvasLayer { Layer = 50 };
-		AddChild(training);
+		var trainingLayer = new CanvasLayer { Layer = 50 };
+		AddChild(trainingLayer);
 		_trainingPanel = new TrainingPanel();
-		training.AddChild(_trainingPanel);
+		trainingLayer.AddChild(_trainingPanel);
 		_trainingPanel.Command = _network.Training;
 		_trainingPanel.Leave = async () => {
 			await _network.Disconnect();

@@ -322,10 +322,10 @@ public partial class EntryFlow : Control
         DrawRect(new Rect2(-40, -10, 880, 630), new Color("14101b"));
         string background = Stage == "training-select" ? "selecttraining_bg" : (Stage == "hall" || Stage == "guide") ? "BackGround" : "loginback";
         if (_images.TryGetValue(background, out var art)) DrawTextureRect(art, new Rect2(0, 0, 800, 600), false);
-        bool character = Stage is "hall" or "guide" or "training-select";
+        bool characterStage = Stage is "hall" or "guide" or "training-select";
         // The snowfall, watch and light are drawn only if all three sprites loaded. Their index
         // must line up with the three origins below.
-        if (!character && _effects.Count == 3)
+        if (!characterStage && _effects.Count == 3)
         {
             Vector2[] origins = { new Vector2(253,107), new Vector2(519,183), new Vector2(96,304) };
             for (int index = 0; index < 3; ++index)
@@ -337,8 +337,8 @@ public partial class EntryFlow : Control
         }
         // On login screens the portrait is placed lower and tinted lilac. On character stages it
         // is drawn untinted in a taller rectangle.
-        if (_images.TryGetValue("com_2", out var portrait)) DrawTextureRectRegion(portrait, new Rect2(180, character ? 92 : 172, 440, character ? 478 : 415), new Rect2(320, 5, 298, 375), character ? Colors.White : new Color(.84f,.76f,1));
-        if (!character) DrawRect(new Rect2(194,181,412,393), new Color(.40f,.27f,.52f,.15f));
+        if (_images.TryGetValue("com_2", out var portrait)) DrawTextureRectRegion(portrait, new Rect2(180, characterStage ? 92 : 172, 440, characterStage ? 478 : 415), new Rect2(320, 5, 298, 375), characterStage ? Colors.White : new Color(.84f,.76f,1));
+        if (!characterStage) DrawRect(new Rect2(194,181,412,393), new Color(.40f,.27f,.52f,.15f));
         // Width is fixed at 145 and height keeps the aspect ratio. For example, a 200×300 image is
         // drawn 217.5 high.
         if (Stage == "guide" && _images.TryGetValue("small_trainer_normal", out var trainer)) DrawTextureRect(trainer, new Rect2(632, 315, 145, trainer.GetHeight() * 145f / trainer.GetWidth()), false);

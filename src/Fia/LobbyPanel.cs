@@ -153,7 +153,7 @@ public partial class LobbyPanel : Control
 		// The editor opens only for the host during the waiting phase; any other state makes the
 		// button do nothing.
 		if(_state.room?.hostId!=_me||_state.phase!="waiting")return;
-		_editingAi=id; var a=_state.players.FirstOrDefault(p=>p.id==id&&p.ai);
+		_editingAi=id; var existing=_state.players.FirstOrDefault(p=>p.id==id&&p.ai);
 		_aiCharacter.Clear(); foreach(var c in _characters)_aiCharacter.AddItem(c.name,c.id);
 		// With an empty roster a single entry with id 0 is offered, so Apply always has a
 		// character to send.
@@ -163,12 +163,12 @@ public partial class LobbyPanel : Control
 		var slot=Enumerable.Range(0,_state.room.capacity).FirstOrDefault(slot=>!_state.players.Any(p=>p.slot==slot));
 		// The character index wraps the slot into the roster; for example, slot 9 with 8
 		// characters picks id 1. Math.Max avoids dividing by zero on an empty roster.
-		int selectedCharacter=a?.characterId??(slot%Math.Max(1,_characters.Length));
+		int selectedCharacter=existing?.characterId??(slot%Math.Max(1,_characters.Length));
 		for(int i=0;i<_aiCharacter.ItemCount;i++)if(_aiCharacter.GetItemId(i)==selectedCharacter)_aiCharacter.Select(i);
-		_aiTeam.Select(a?.team??slot);
+		_aiTeam.Select(existing?.team??slot);
 		// An unknown difficulty string gives IndexOf −1, which is clamped to Easy.
-		_aiDifficulty.Select(Math.Max(0,Array.IndexOf(new[]{"easy","normal","hard"},a?.aiDifficulty??"normal")));
-		_removeAi.Visible=a!=null; _aiDialog.PopupCentered();
+		_aiDifficulty.Select(Math.Max(0,Array.IndexOf(new[]{"easy","normal","hard"},existing?.aiDifficulty??"normal")));
+		_removeAi.Visible=existing!=null; _aiDialog.PopupCentered();
 	}
 	// Headless regression: real Godot controls receive the same signals a host
 	// mouse interaction delivers. Send failures restore the confirmed selection.

@@ -92,9 +92,9 @@ public sealed class LocalMovement
         {
             // Disallowed inputs are kept only to keep sequence order. They were never moved
             // locally, so they are not replayed.
-            foreach (var action in _pending)
-                if (action.Allowed)
-                    authoritative = Step(authoritative, action.Move, action.Seconds);
+            foreach (var input in _pending)
+                if (input.Allowed)
+                    authoritative = Step(authoritative, input.Move, input.Seconds);
         }
         else
             _pending.Clear();
@@ -192,9 +192,9 @@ public sealed class LocalMovement
         }
         foreach (var rtt in new[] { 0, 50, 100, 200 })
         {
-            var local = new ArenaMap { walls = [] };
+            var openMap = new ArenaMap { walls = [] };
             var sut = new LocalMovement();
-            sut.Reset(local);
+            sut.Reset(openMap);
             var inbox = new Queue<(int due, Snapshot state)>();
             var truth = new Vector2(100, 200);
             // Half the RTT is converted to whole 16 ms ticks using integer division. For example,

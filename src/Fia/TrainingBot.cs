@@ -10,22 +10,22 @@ public static class TrainingBot {
     // With ammo it stands still, aims at the opponent and fires only while the opponent is not
     // safe.
     if(me.ammo>0) {var to=new Vector2(other.x-me.x,other.y-me.y).Normalized();return(Vector2.Zero,to,!other.safe);}
-    var g=map.legacy;
+    var legacy=map.legacy;
     // Tiles lie on a 21-wide grid of 32 px cells offset by (36,23). For example, index 22 maps to
     // (68,55). Live state tiles override the map's tiles when any exist.
-    foreach(var tile in (state.groundTiles.Length!=0?state.groundTiles:g.groundTiles).Select((t,i)=>(t,p:new Vector2((i%21)*32+36,(i/21)*32+23)))
+    foreach(var tile in (state.groundTiles.Length!=0?state.groundTiles:legacy.groundTiles).Select((t,i)=>(t,p:new Vector2((i%21)*32+36,(i/21)*32+23)))
       .Where(v=>v.t>=16&&v.t<=33&&v.p.DistanceTo(new Vector2(other.x,other.y))<260).OrderBy(v=>Mathf.Abs(v.p.X-me.x)+Mathf.Abs(v.p.Y-me.y))) {
       var p=tile.p;
       // Tests the movement rectangle at (x,y) against the map bounds and an 84-wide grid of 8 px
       // cells. Cell 255 always blocks. Another nonzero cell blocks unless a building with that id
       // has 0 hp.
-      bool Free(float x,float y){var r=g.movementRect;int l=((int)x)+r[0],t=((int)y)+r[1],ri=((int)x)+r[2],b=((int)y)+r[3];if(l<0||t<0||ri>=map.width||b>=map.height)return false;for(int uy=t/8;uy<=b/8;uy++)for(int ux=l/8;ux<=ri/8;ux++){int id=g.h1[uy*84+ux];if(id!=0&&(id==255||!state.buildings.Any(building=>building.id==id&&building.hp==0)))return false;}return true;}
+      bool Free(float x,float y){var r=legacy.movementRect;int left=((int)x)+r[0],top=((int)y)+r[1],right=((int)x)+r[2],bottom=((int)y)+r[3];if(left<0||top<0||right>=map.width||bottom>=map.height)return false;for(int uy=top/8;uy<=bottom/8;uy++)for(int ux=left/8;ux<=right/8;ux++){int id=legacy.h1[uy*84+ux];if(id!=0&&(id==255||!state.buildings.Any(building=>building.id==id&&building.hp==0)))return false;}return true;}
       // Samples the segment about every 3 px. Max(1,s) avoids dividing by zero when both ends
       // coincide.
-      bool Ok(float x1,float y1,float x2,float y2){int s=(int)Math.Ceiling((new Vector2(x2-x1,y2-y1)).Length()/3f);for(int i=0;i<=s;i++)if(!Free(x1+(x2-x1)*i/Math.Max(1,s),y1+(y2-y1)*i/Math.Max(1,s)))return false;return true;}
+      bool SegmentFree(float x1,float y1,float x2,float y2){int s=(int)Math.Ceiling((new Vector2(x2-x1,y2-y1)).Length()/3f);for(int i=0;i<=s;i++)if(!Free(x1+(x2-x1)*i/Math.Max(1,s),y1+(y2-y1)*i/Math.Max(1,s)))return false;return true;}
       // The path is L-shaped, horizontal first then vertical, matching the order of the moves
       // below.
-      if(Ok(me.x,me.y,p.X,me.y)&&Ok(p.X,me.y,p.X,p.Y)){
+      if(SegmentFree(me.x,me.y,p.X,me.y)&&SegmentFree(p.X,me.y,p.X,p.Y)){
         // Moves along one axis at a time until within 8 px, so it never moves diagonally.
         if(Mathf.Abs(p.X-me.x)>8)return(new Vector2(Mathf.Sign(p.X-me.x),0),Vector2.Left,false);
         if(Mathf.Abs(p.Y-me.y)>8)return(new Vector2(0,Mathf.Sign(p.Y-me.y)),Vector2.Left,false);
@@ -79,12 +79,12 @@ public sealed class TrainingVisual:IDisposable{
   /// Throws if the local director or whirlwind sprites hash differently from the sources the map
   /// names.
   /// </summary>
-  public void Validate(ArenaMap map){var a=map.legacy?.trainingNpc;if(a!=null&&(_director.SourceHash!=a.sources["director"]||_whirlwind.SourceHash!=a.sources["whirlwind"]))throw new InvalidOperationException("Training NPC assets differ from server. Regenerate assets.");}
+  public void Validate(ArenaMap map){var npc=map.legacy?.trainingNpc;if(npc!=null&&(_director.SourceHash!=npc.sources["director"]||_whirlwind.SourceHash!=npc.sources["whirlwind"]))throw new InvalidOperationException("Training NPC assets differ from server. Regenerate assets.");}
   /// <summary>
   /// Falls back to direction for the action and to time-based animation when no explicit frame is
   /// set.
   /// </summary>
-  void Director(Node2D canvas,Fia.TrainingTarget target,Vector2 origin,double elapsed){if(!target.visible)return;var a=target.action>=0?target.action:target.direction;var frame=target.frame>=0?target.frame:_director.FrameIndex(a,elapsed,true);_director.DrawFrame(canvas,a,frame,origin+new Vector2(target.x,target.y));}
+  void Director(Node2D canvas,Fia.TrainingTarget target,Vector2 origin,double elapsed){if(!target.visible)return;var action=target.action>=0?target.action:target.direction;var frame=target.frame>=0?target.frame:_director.FrameIndex(action,elapsed,true);_director.DrawFrame(canvas,action,frame,origin+new Vector2(target.x,target.y));}
   public void Draw(Node2D canvas,TrainingState training,Vector2 origin,double elapsed){
     // Draw order is hole top, step, director, then hole bottom, so the bottom edge overlaps the
     // director.
